@@ -49,7 +49,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 //插入新的款式
                 var obj = new
                 {
-                    st_id = self.NewId,
+                    id = self.NewId,
                     brand_id = self.Get("brand_id").Value,
                     xuhao = self.Get("xuhao").AsInt32 + 1,
                     st_time = self.GetDate,
