@@ -61,12 +61,12 @@ namespace DALTENIA.TelriNix.BusinessLogic {
                     };
                     data.AddIndentCompact(db, info);
 
-                    // The clause row is linked to its header through indentcompact_id, so the
+                    // The clause row is linked to its header through compact_id, so the
                     // header must be inserted first.
                     var infosub = new
                     {
                         id = self.NewId,
-                        indentcompact_id = info.id,
+                        compact_id = info.id,
                         compact_a = self.Get("compact_a").Value,
                         compact_b = self.Get("compact_b").Value,
                         compact_c = self.Get("compact_c").Value,
@@ -182,7 +182,7 @@ namespace DALTENIA.TelriNix.BusinessLogic {
                     var infosub = new
                     {
                         id = self.NewId,
-                        indentcompact_id = info.id,
+                        compact_id = info.id,
                     };
                     data.AddIndentCompactSub(db, infosub);
                 }

@@ -76,8 +76,8 @@ namespace DALTENIA.TelriNix.DataAccess
             // The returned array holds the grouped rows in brand-name order.
             return s.Query(new
             {
-                begDate = p.Get("filter_begdate").Value,
-                endDate = p.Get("filter_enddate").Value,
+                filter_begdate = p.Get("filter_begdate").Value,
+                filter_enddate = p.Get("filter_enddate").Value,
                 IsLoad = p.Get("filter_chk").Value
             });
         }
@@ -134,8 +134,8 @@ namespace DALTENIA.TelriNix.DataAccess
 
             return s.Query(new
             {
-                begDate = p.Get("filter_begdate").Value,
-                endDate = p.Get("filter_enddate").Value,
+                filter_begdate = p.Get("filter_begdate").Value,
+                filter_enddate = p.Get("filter_enddate").Value,
                 IsLoad = p.Get("filter_chk").Value
             });
         }
