@@ -88,11 +88,11 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     {
                         id = id,
                         states = 0,
-                        type=enum_u_fh_quota_d_type.u_fh,
+                        dtype=enum_u_fh_quota_d_type.u_fh,
                         code = code,
-                        depot_id = setdepot_id,
-                        user =self.UserName,
-                        date =self.GetDate,
+                        setdepot_id = setdepot_id,
+                        cr_name =self.UserName,
+                        cr_date =self.GetDate,
                         pcs = 0,
                         nums =0,
                         comment = comment

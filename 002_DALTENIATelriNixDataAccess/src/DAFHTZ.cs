@@ -156,7 +156,7 @@ EXEC(@sql)
 ";
             return db.Query(sql, new
             {
-                id,
+                code = id,
                 depot_id,
                 style_id,
                 color_id
@@ -630,7 +630,7 @@ EXEC(@sql)
 ";
             return db.Query(sql, new
             {
-                id,
+                code = id,
                 depot_id,
                 style_id,
                 color_id
