@@ -216,8 +216,8 @@ namespace DALTENIA.TelriNix.Tests
 
         [Theory]
         [InlineData("business.ata.reportcollect.supplier.update", "2.商品退厂单", "u_outdepot", "supplier_id", "SUP9")]
-        [InlineData("business.ata.reportcollect.getdpt.update", "11.库存调整单", "u_inventory", "getdpt_id", "D07")]
-        [InlineData("business.ata.reportcollect.setdpt.update", "6.退货发货", "u_outindentset", "setdpt_id", "D03")]
+        [InlineData("business.ata.reportcollect.getdpt.update", "11.库存调整单", "u_inventory", "depot_id", "D07")]
+        [InlineData("business.ata.reportcollect.setdpt.update", "6.退货发货", "u_outindentset", "setdepot_id", "D03")]
         [InlineData("business.ata.reportcollect.supplier.update", "3.发货单", null, null, null)]
         [InlineData("business.ata.reportcollect.setdpt.update", "8.销售单", null, null, null)]
         public void J14_HeaderUpdates_WriteTheOneColumnOfTheStepsHeader(string api, string step, string table, string column, string value)

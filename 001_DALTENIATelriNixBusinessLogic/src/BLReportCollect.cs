@@ -473,38 +473,38 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 switch (stepname)
                 {
                     case "1.生产入库单":
-                        // The request field depot_id is written to the getdpt_id column.
-                        da.Update(db, "u_indepot", new { getdpt_id = depot_id }, new { id });
+                        // The request field depot_id is written to the depot_id column, which the pagers read.
+                        da.Update(db, "u_indepot", new { depot_id }, new { id });
                         break;
                     case "2.商品退厂单":
-                        da.Update(db, "u_outdepot", new { getdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_outdepot", new { depot_id }, new { id });
                         break;
                     case "3.发货单":
-                        da.Update(db, "u_sell", new { getdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_sell", new { depot_id }, new { id });
                         break;
                     case "4.同区调拨发货单":
-                        da.Update(db, "u_move", new { getdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_move", new { depot_id }, new { id });
                         break;
                     case "5.跨区调拨发货单":
-                        da.Update(db, "u_msell", new { getdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_msell", new { depot_id }, new { id });
                         break;
                     case "6.退货发货":
-                        da.Update(db, "u_outindentset", new { getdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_outindentset", new { depot_id }, new { id });
                         break;
                     case "7.退货收货":
-                        da.Update(db, "u_outindent", new { getdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_outindent", new { depot_id }, new { id });
                         break;
                     case "8.销售单":
-                        da.Update(db, "u_retail", new { getdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_retail", new { depot_id }, new { id });
                         break;
                     case "9.盘点单":
-                        da.Update(db, "u_inventory", new { getdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_inventory", new { depot_id }, new { id });
                         break;
                     case "10.款式库存调整单":
-                        da.Update(db, "u_inventory", new { getdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_inventory", new { depot_id }, new { id });
                         break;
                     case "11.库存调整单":
-                        da.Update(db, "u_inventory", new { getdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_inventory", new { depot_id }, new { id });
                         break;
                     default:
                         break;
@@ -538,19 +538,19 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 {
 
                     case "3.发货单":
-                        da.Update(db, "u_sell", new { setdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_sell", new { setdepot_id = depot_id }, new { id });
                         break;
                     case "4.同区调拨发货单":
-                        da.Update(db, "u_move", new { setdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_move", new { setdepot_id = depot_id }, new { id });
                         break;
                     case "5.跨区调拨发货单":
-                        da.Update(db, "u_msell", new { setdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_msell", new { setdepot_id = depot_id }, new { id });
                         break;
                     case "6.退货发货":
-                        da.Update(db, "u_outindentset", new { setdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_outindentset", new { setdepot_id = depot_id }, new { id });
                         break;
                     case "7.退货收货":
-                        da.Update(db, "u_outindent", new { setdpt_id = depot_id }, new { id });
+                        da.Update(db, "u_outindent", new { setdepot_id = depot_id }, new { id });
                         break;
                     default:
                         break;
