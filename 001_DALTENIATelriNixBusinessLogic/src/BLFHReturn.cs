@@ -73,7 +73,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 var comment = self.GetDbObject.GetString("comment");
                 if (!string.IsNullOrEmpty(id))
                 {
-                    da.UpdateHSBill(dbf, new { depot_id = depot_id, comment = comment }, id);
+                    da.UpdateHSBill(dbf, new { setdepot_id = depot_id, comment = comment }, id);
 
                 }
                 else
@@ -84,10 +84,10 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     {
                         id = id,
                         states = 0,
-                        d_type = enum_u_fh_quota_d_type.新建,
+                        dtype = enum_u_fh_quota_d_type.新建,
                         code = code,
                         setdepot_id = depot_id,
-                        crname = self.UserName,
+                        cr_name = self.UserName,
                         cr_date = this.self.GetDate,
                         sure = (int)enum_b_invoice_sure.未确认,
                         get_sure = 0,
@@ -460,7 +460,7 @@ where a.id=@style_code;
                             if (plist.Count > 0) { throw new Exception("区域仓库的可配库存超出：" + plist[0].GetString("styleid")); }
 
 
-                            r = da.edit(dbi, new { sure = (int)enum_b_invoice_sure.允许, get_sure = (int)enum_b_invoice_getsure.允许, states = (int)enum_u_fh_quota_states.草稿, auname = self.UserName, exc_date = date },
+                            r = da.edit(dbi, new { sure = (int)enum_b_invoice_sure.允许, get_sure = (int)enum_b_invoice_getsure.允许, states = 1, auname = self.UserName, exc_date = date },
                                 new { id = id });
                         }
                         break;
