@@ -88,11 +88,11 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     {
                         id = id,
                         states = 0,
-                        d_type = 3,
+                        dtype = 3,
                         code = code,
                         setdepot_id = setdepotId,
-                        crname = this.self.UserName,
-                        crdate = this.self.GetDate,
+                        cr_name = this.self.UserName,
+                        cr_date = this.self.GetDate,
                         kp_check = 0,
                         blind_total = 0,
                         comment = comment,
@@ -634,7 +634,7 @@ where a.id=@style_code;
                             }
 
                             result = p.edit(dp,
-                              new { chk_sure = 1, sure_quota = 1, states = 0, chk_name = self.UserName, chk_date = chk_date },
+                              new { chk_sure = 1, sure_quota = 1, states = 1, chk_name = self.UserName, chk_date = chk_date },
                               new { id = id });
                             break;
                         }
