@@ -487,11 +487,11 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     {
                         id = id,
                         states = 0,
-                        d_type = enum_u_fh_quota_d_type.区域分货,
+                        dtype = enum_u_fh_quota_d_type.区域分货,
                         code = code,
                         setdepot_id = setdepot_id,
                         cr_name = self.UserName,
-                        crdate = self.GetDate,
+                        cr_date = self.GetDate,
                         chk_sure = 0,
                         sure = 0,
                         comment = comment,
@@ -1215,6 +1215,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_
 
                             r = da.edit(db, new
                             {
+                                states = 2,
                                 verifyed = 2,
                                 enabled = 1,
                                 exec = 1,
