@@ -87,6 +87,27 @@ namespace DALTENIA.TelriNix.Tests
         }
 
         [Fact]
+        public void J28_ShopNums_TakeEachShopsSalesStockAndTransitFromItsOwnRow()
+        {
+            var result = Api.Run(new
+            {
+                api = "business.ata.ss.nums.get",
+                @params = new { id = "SB1", style_id = "S1", color_id = "C1", depot_id = "R1" },
+                rows = new object[]
+                {
+                    new[] { new { size_id = "Z1", clothing_id = "K1" } },
+                    new[] { "需求明细", "库存明细", "未分明细" }.SelectMany(t => new[] { new { depot_id = "D1", typename = t }, new { depot_id = "D2", typename = t } }),
+                    new[] { new { depot_id = "D1", retail_nums = 9, k_num = 5, zt_num = 2 }, new { depot_id = "D2", retail_nums = 4, k_num = 2, zt_num = 6 } },
+                },
+            });
+
+            Assert.All(result.Data(), r => Assert.Equal((string)r["depot_id"] == "D1" ? new[] { 9, 5, 2 } : new[] { 4, 2, 6 },
+                new[] { (int)r["retail_nums"], (int)r["k_num"], (int)r["zt_num"] }));
+            Assert.Equal(6, result.Data().Count());
+            Assert.Equal("SB1", (string)result.Db("Query").Last()["params"]["code"]);
+        }
+
+        [Fact]
         public void J29_Post_MakesOneDraftAllocationBillPerShopAndListsThem()
         {
             var result = Api.Run(new

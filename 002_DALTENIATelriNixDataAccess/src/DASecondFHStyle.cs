@@ -1178,13 +1178,17 @@ EXEC(@sql)
                 , new { code, depot_id, style_id, color_id }
                 );
 
-            // The query does not produce these columns, so they are zeroed for callers that expect
-            // them.
+            // Each shop's sales of the last 15 days, stock and in-transit come from GetSSDetail4_add,
+            // matched on depot_id; a shop with no row there gets 0.
+            DbArray add = GetSSDetail4_add(db, code, depot_id, style_id, color_id);
             foreach (DbObject item in data)
             {
-                item.Set("retail_nums", 0);
-                item.Set("k_num", 0);
-                item.Set("zt_num", 0);
+                DbObject shop = new DbObject();
+                foreach (DbObject a in add)
+                    if (a.GetString("depot_id") == item.GetString("depot_id")) shop = a;
+                item.Set("retail_nums", shop.GetInt32("retail_nums"));
+                item.Set("k_num", shop.GetInt32("k_num"));
+                item.Set("zt_num", shop.GetInt32("zt_num"));
             }
             return data;
         }
