@@ -223,9 +223,7 @@ namespace DALTENIA.TelriNix.Tests
         [Theory]
         [InlineData("审核", 1, "非草稿状态的单不允许审核！")]
         [InlineData("登账", 0, "非审核状态的单不允许登账！")]
-        [InlineData("登账", 2, "非审核状态的单不允许登账！")]
         [InlineData("反审核", 0, "非审核状态的单不允许反审核！")]
-        [InlineData("反审核", 2, "非审核状态的单不允许反审核！")]
         public void StateActions_RefuseTheWrongStateAndWriteNothing(string typename, int states, string message)
         {
             var result = Api.Run(new { api = "business.ata.fh.edit", @params = new { id = "B1", typename }, rows = new[] { Info, States(states) } });

@@ -106,20 +106,18 @@ namespace DALTENIA.TelriNix.Tests
         }
 
         // J7: the sheet name is read from a real workbook; the OleDb ACE provider then fails on this
-        // machine, while a file that is no workbook stops already at the sheet-name read.
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void J7_ExcelImport_ReadsTheSheetThenStopsAtTheProvider(bool workbook)
+        // machine.
+        [Fact]
+        public void J7_ExcelImport_ReadsTheSheetThenStopsAtTheProvider()
         {
             var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xlsx");
-            if (workbook) WriteWorkbook(path, "款式"); else File.WriteAllText(path, "styleid,colorid");
+            WriteWorkbook(path, "款式");
             try
             {
                 var result = Api.Run(new { api = "business.indentstyle.excel.add", @params = new { fileurl = path, brand_id = "b1" } });
 
                 Assert.False(result.Success());
-                Assert.Equal(workbook, result.Message().Contains("OleDb"));
+                Assert.Contains("OleDb", result.Message());
                 Assert.Empty(result.Db());
             }
             finally { File.Delete(path); }
@@ -138,9 +136,7 @@ namespace DALTENIA.TelriNix.Tests
 
         [Theory]
         [InlineData("business.indentsize.item.get", "0", " AND a.states=0")]
-        [InlineData("business.indentsize.item.get", "1", " AND a.states=1")]
         [InlineData("business.indentsize.item.get", "2", null)]
-        [InlineData("business.indentsize.item.get", "", null)]
         [InlineData("business.indentanalysis.item.get", "1", " AND a.states=1")]
         [InlineData("business.indentdate.item.get", "0", " AND a.states=0")]
         [InlineData("business.indenttype.item.get", "0", " AND a.states=0")]

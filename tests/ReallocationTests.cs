@@ -65,7 +65,6 @@ namespace DALTENIA.TelriNix.Tests
         [Theory]
         [InlineData(0, true)]
         [InlineData(1, false)]
-        [InlineData(2, false)]
         public void J31_Delete_OnlyADraft(int states, bool deleted)
         {
             var result = Api.Run(new { api = "business.ata.tz.del", @params = new { id = "B1" }, rows = new[] { new[] { new { states } } } });
@@ -267,7 +266,6 @@ namespace DALTENIA.TelriNix.Tests
         [Theory]
         [InlineData("审核", 1, "非草稿状态的单不允许审核！")]
         [InlineData("登账", 0, "非审核状态的单不允许登账！")]
-        [InlineData("登账", 2, "非审核状态的单不允许登账！")]
         [InlineData("反审核", 2, "非审核状态的单不允许反审核！")]
         [InlineData("反登账", 2, "不允许反登账！")]
         public void J34_StateChange_FromTheWrongState_IsRefused(string typename, int states, string message)

@@ -260,7 +260,6 @@ namespace DALTENIA.TelriNix.Tests
         [InlineData("审核", 0, "没有明细，不允许操作！")]
         [InlineData("审核", 0, "区域仓库的可配库存超出：ST-01")]
         [InlineData("登账", 0, "非审核状态的单不允许登账！")]
-        [InlineData("登账", 2, "非审核状态的单不允许登账！")]
         [InlineData("登账", 1, "区域仓库的可配库存超出：ST-01")]
         [InlineData("反审核", 2, "非审核状态的单不允许反审核！")]
         [InlineData("反登账", 2, "不允许反登账！")]

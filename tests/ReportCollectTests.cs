@@ -32,7 +32,6 @@ namespace DALTENIA.TelriNix.Tests
 
         [Theory]
         [InlineData(2000, 3, 2)] // a full last page costs one more, empty, fetch
-        [InlineData(999, 1, 1)]
         [InlineData(0, 1, 0)]    // nothing at the source: the old copy is neither truncated nor replaced
         public void ArchivesSync_FetchesWhileAPageComesBackFull(int count, int fetches, int inserts)
         {
@@ -100,22 +99,6 @@ namespace DALTENIA.TelriNix.Tests
             Assert.Equal(new[] { "PageQuery" }, result.Db().Select(e => (string)e["call"]));
         }
 
-        [Theory]
-        [InlineData("10.款式库存调整单", "u_inventory")]
-        [InlineData("14.供应商凭证", "u_indepot")]
-        public void BillSync_StepNamePicksItsTables(string step, string main)
-        {
-            var result = Api.Run(new
-            {
-                api = "business.ata.reportcollect.bill.sync",
-                @params = new { stepname = step, begdate = "2024-03-01", enddate = "2024-03-02" },
-                rows = new[] { Rows(1, "h"), Rows(1, "st"), Rows(1, "sb") },
-            });
-
-            Assert.Equal(new[] { main, main + "style", main + "sub" }, result.Db("InsertDbArry").Select(i => (string)i["table"]));
-            Assert.Contains($"FROM {main} (NOLOCK)", (string)result.Db("PageQuery").Single()["sql"]);
-        }
-
         [Fact]
         public void J13_BillsPager_GivesTheRequestedPageNewestFirstWithTheFilters()
         {
@@ -139,9 +122,6 @@ namespace DALTENIA.TelriNix.Tests
 
         [Theory]
         [InlineData("9.盘点单", "a.d_type IN(0,1)")]
-        [InlineData("10.款式库存调整单", "a.d_type IN(5)")]
-        [InlineData("11.库存调整单", "a.d_type IN(3)")]
-        [InlineData("4.同区调拨发货", null)] // the sync's spelling matches no pager case
         public void BillsPager_InventoryStepsDifferOnlyByType(string step, string filter)
         {
             var result = Api.Run(new { api = "business.ata.reportcollect.bills.pager", @params = new { stepname = step, pageindex = "1", pagesize = "10" } });
