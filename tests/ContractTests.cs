@@ -18,6 +18,10 @@ namespace DALTENIA.TelriNix.Tests
             Assert.Empty(read.Except(bound));
         }
 
+        /// <summary>The audited branch filters on the audit date, the posted branch on the posting date.</summary>
+        static void PostedBySureDate(JObject entry) =>
+            Assert.Equal(new[] { "chk_date", "sure_date" }, Regex.Matches((string)entry["sql"], @"(chk_date|sure_date),\s*126\)").Select(m => m.Groups[1].Value));
+
         [Theory]
         [InlineData("business.indentcompact.item.save", "B1", "a")]
         [InlineData("business.indentcompact.item.edit", null, null)]
@@ -109,6 +113,7 @@ namespace DALTENIA.TelriNix.Tests
                 Assert.Equal(1, (int)b["params"]["chk"]);
                 Assert.Equal("B1", (string)b["params"]["filter_brand_id"]);
                 AllReadNamesBound(b);
+                PostedBySureDate(b);
             }
         }
 
@@ -133,6 +138,7 @@ namespace DALTENIA.TelriNix.Tests
             Assert.Contains("power_dpt1001", sql);
             Assert.Contains(chk == "0" ? "ISNULL(sure,0)=0" : "ISNULL(sure,0)>0", sql);
             Assert.Contains("convert(char(10)," + dateColumn + ",126) between @filter_begdate and @filter_enddate", sql);
+            Assert.Contains("max(h.s_name) as merchant_name", sql);
             Assert.Equal("2024-03-01", (string)query["params"]["filter_begdate"]);
             Assert.Equal("2024-03-31", (string)query["params"]["filter_enddate"]);
         }
@@ -160,6 +166,7 @@ namespace DALTENIA.TelriNix.Tests
                 Assert.Equal(powerDepot, ((string)b["sql"]).StartsWith("if object_id('tempdb..#dpt')<>0 drop table #dpt;"));
                 Assert.Equal(1, (int)b["params"]["chk"]);
                 AllReadNamesBound(b);
+                PostedBySureDate(b);
             }
         }
     }

@@ -100,8 +100,9 @@ namespace DALTENIA.TelriNix.Tests
             Assert.Null(values["d_type"]);
             Assert.Null(values["crdate"]);
 
-            var list = Api.Run(new { api = "business.ata.fh.bills.get", @params = new { pageindex = 1, pagesize = 20 }, rows = new[] { new[] { values } } });
+            var list = Api.Run(new { api = "business.ata.fh.bills.get", @params = new { pageindex = 1, pagesize = 20, filter_style = "1" }, rows = new[] { new[] { values } } });
             Assert.Contains("a.dtype=0", Sql(list, "PageQuery"));
+            Assert.Contains("FROM dbo.u_fh_quotastyle a WHERE exists(", Sql(list, "PageQuery"));
             Assert.Equal((string)values["id"], (string)list.Data().Single()["id"]);
         }
 
@@ -310,10 +311,13 @@ namespace DALTENIA.TelriNix.Tests
             Assert.True(result.Success());
             Assert.Equal(new[] { "Query", "BeginTransaction", "Execute", "Query", "Query", "Execute", "Commit" }, result.Db().Select(e => (string)e["call"]));
             Assert.Contains("FLOOR((a.nums*1.00/b.sum_nums)*v.p_num)", Sql(result, "Execute"));
+            var regions = Sql(result, "Query", 1);
+            Assert.Contains("c on (a.id = c.clothing_id and f.id=c.depot_id)", regions);
+            Assert.Contains("insert into #tmp(typename,nums) values('欠分',0) declare @sql", regions);
             var topUp = Sql(result, "Execute", 1);
-            Assert.Contains("set a.nums=a.nums+2 from u_fh_quotasub a where a.code=@code and a.depot_id=101 and a.clothing_id=901", topUp);
+            Assert.Contains("set a.nums=a.nums+2 from u_fh_quotasub a where a.code=@code and a.depot_id='101' and a.clothing_id='901'", topUp);
             Assert.Contains("a.nums=a.nums+1", topUp);
-            Assert.Contains("@code,b.id,103,902,2", topUp);
+            Assert.Contains("@code,b.id,'103','902',2 from b_clothing a inner join u_fh_quotastyle b on(a.style_id=b.style_id and b.code=@code) where a.id='902'", topUp);
             Assert.DoesNotContain("903", topUp);
         }
 
@@ -336,8 +340,8 @@ namespace DALTENIA.TelriNix.Tests
             Assert.True(result.Success());
             Assert.Equal("delete from u_fh_quotasub where code=@code", Sql(result, "Execute"));
             var insert = Sql(result, "Execute", 1);
-            Assert.Contains("@code,501,101,901,2", insert);
-            Assert.Contains("@code,501,102,901,3", insert);
+            Assert.Contains("@code,'501','101','901',2", insert);
+            Assert.Contains("@code,'501','102','901',3", insert);
             Assert.DoesNotContain("103", insert);
         }
 

@@ -85,6 +85,15 @@ namespace DALTENIA.TelriNix.Tests
         }
 
         [Fact]
+        public void J5_IndentSizeSync_MatchesEachSizeWithinItsBrand()
+        {
+            var result = Api.Run(new { api = "business.indentsize.item.add" });
+
+            Assert.True(result.Success());
+            Assert.Contains(") AS b ON a.size_id=b.id AND a.brand_id=b.brand_id", (string)result.Db("Execute").Single()["sql"]);
+        }
+
+        [Fact]
         public void J6_IndentStyleAdd_ShiftsLaterStylesAndInsertsUnderId()
         {
             var result = Api.Run(new
@@ -95,8 +104,9 @@ namespace DALTENIA.TelriNix.Tests
 
             Assert.True(result.Success());
             var shift = result.Db("Execute").Single();
-            Assert.Contains("SET xuhao=xuhao+1 WHERE xuhao > @xuhao", (string)shift["sql"]);
+            Assert.Contains("SET xuhao=xuhao+1 WHERE xuhao > @xuhao AND brand_id=@brand_id", (string)shift["sql"]);
             Assert.Equal("2", (string)shift["params"]["xuhao"]);
+            Assert.Equal("b1", (string)shift["params"]["brand_id"]);
             var row = result.Db("Insert").Single()["params"];
             Assert.Equal(22, ((string)row["id"]).Length);
             Assert.Null(row["st_id"]);
@@ -105,19 +115,24 @@ namespace DALTENIA.TelriNix.Tests
             Assert.Equal("tester", (string)row["st_user"]);
         }
 
-        // J7: the sheet name is read from a real workbook; the OleDb ACE provider then fails on this
-        // machine.
-        [Fact]
-        public void J7_ExcelImport_ReadsTheSheetThenStopsAtTheProvider()
+        // J7: the sheet name is read from a real workbook in the upload folder (UploadPath); the OleDb
+        // ACE provider then fails on this machine. A workbook outside that folder is not opened.
+        [Theory]
+        [InlineData(true, "OleDb")]
+        [InlineData(false, "地址路径不在上传目录内！")]
+        public void J7_ExcelImport_ReadsTheSheetThenStopsAtTheProvider(bool inUploadFolder, string message)
         {
-            var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xlsx");
+            var name = Path.GetRandomFileName() + ".xlsx";
+            var folder = inUploadFolder ? Path.Combine(System.AppContext.BaseDirectory, "upload") : Path.GetTempPath();
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, name);
             WriteWorkbook(path, "款式");
             try
             {
-                var result = Api.Run(new { api = "business.indentstyle.excel.add", @params = new { fileurl = path, brand_id = "b1" } });
+                var result = Api.Run(new { api = "business.indentstyle.excel.add", @params = new { fileurl = inUploadFolder ? name : path, brand_id = "b1" } });
 
                 Assert.False(result.Success());
-                Assert.Contains("OleDb", result.Message());
+                Assert.Contains(message, result.Message());
                 Assert.Empty(result.Db());
             }
             finally { File.Delete(path); }
@@ -187,6 +202,10 @@ namespace DALTENIA.TelriNix.Tests
             var write = result.Db(call).Single();
             Assert.Equal("c_ata_indent_stylesub", (string)write["table"]);
             Assert.Equal("x2", (string)(call == "Delete" ? write["params"]["id"] : write["params"]["where"]["id"]));
+            if (call != "Delete") return;
+            var shift = result.Db("Execute").Single();
+            Assert.Contains("SET xuhao=xuhao-1 WHERE xuhao > @xuhao AND brand_id=(SELECT brand_id FROM dbo.c_ata_indent_stylesub WHERE id=@id)", (string)shift["sql"]);
+            Assert.Equal("x2", (string)shift["params"]["id"]);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace DALTENIA.TelriNix.Tests
             var list = Api.Run(new
             {
                 api = "business.ata.tz.bills.get",
-                @params = new { pageindex = 1, pagesize = 10, filter_states = "0" },
+                @params = new { pageindex = 1, pagesize = 10, filter_states = "0", filter_style = "1" },
                 rows = new[] { new[] { new { id = "B1", cr_date = "2026-12-01" }, new { id = "B2", cr_date = "2026-12-05" } } },
             });
             Assert.Equal(new[] { "B2", "B1" }, list.Data().Select(r => (string)r["id"]));
@@ -60,6 +60,7 @@ namespace DALTENIA.TelriNix.Tests
             var sql = (string)list.Db("PageQuery").Single()["sql"];
             Assert.Contains("a.dtype=2", sql);
             Assert.Contains("a.setdepot_id=b.id", sql);
+            Assert.Contains("FROM dbo.u_fh_quotastyle a WHERE exists(", sql);
         }
 
         [Theory]
@@ -249,6 +250,7 @@ namespace DALTENIA.TelriNix.Tests
             var set = ok.Db("Update").Single()["params"]["set"];
             Assert.Equal(1, (int)set["states"]);
             Assert.Equal("tester", (string)set["chk_name"]);
+            Assert.Matches(@"where a\.code=@code\s+group by a\.clothing_id\s+HAVING", (string)ok.Db("Query")[2]["sql"]);
 
             var noLines = Api.Run(new { api = "business.ata.tz.edit", @params = audit, rows = new[] { Draft, None } });
             Assert.Equal("没有明细，不允许操作！", noLines.Message());

@@ -45,8 +45,9 @@ namespace DALTENIA.TelriNix.Tests
             Assert.Equal("FD1", (string)insert["params"]["setdepot_id"]);
             Assert.Equal(0, (int)insert["params"]["states"]);
 
-            var list = Api.Run(new { api = "business.ata.hs.bills.get", @params = new { pageindex = 1, pagesize = 20 }, rows = new[] { new[] { insert["params"] } } });
+            var list = Api.Run(new { api = "business.ata.hs.bills.get", @params = new { pageindex = 1, pagesize = 20, filter_style = "1" }, rows = new[] { new[] { insert["params"] } } });
             var sql = (string)list.Db("PageQuery").Single()["sql"];
+            Assert.Contains("FROM dbo.u_fh_quotastyle a WHERE exists(", sql);
             Assert.Contains("a.dtype=1", sql);
             Assert.Contains("a.cr_name", sql);
             Assert.Contains("a.setdepot_id", sql);
@@ -95,6 +96,8 @@ namespace DALTENIA.TelriNix.Tests
             Assert.Equal(source == null, merge == null);
             if (merge == null) return;
             Assert.Contains(source, (string)merge["sql"]);
+            Assert.Contains("\n0 as db_nums,", (string)merge["sql"]); // the sources that no join supplies
+            Assert.Contains("\n0 as hs_nums--", (string)merge["sql"]);
             Assert.Equal("FD1", (string)merge["params"][depotParam]);
             Assert.Equal("B1", (string)merge["params"]["id"]);
         }

@@ -44,10 +44,11 @@ namespace DALTENIA.TelriNix.Tests
             var list = Api.Run(new
             {
                 api = "business.ata.ss.bills.get",
-                @params = new { pageindex = 1, pagesize = 10 },
+                @params = new { pageindex = 1, pagesize = 10, filter_style = "1" },
                 rows = new[] { new[] { new { id = "B1", cr_date = "2024-03-01" }, new { id = "B2", cr_date = "2024-03-02" } } },
             });
             Assert.Equal(new[] { "B2", "B1" }, list.Data().Select(r => (string)r["id"]));
+            Assert.Contains("FROM dbo.u_fh_quotastyle a WHERE exists(", Sql(list.Db("PageQuery").Single()));
             var sql = Sql(list.Db("PageQuery").Single());
             Assert.Contains("a.dtype=3", sql);
             Assert.Contains("a.cr_name", sql);
@@ -74,7 +75,7 @@ namespace DALTENIA.TelriNix.Tests
         public void J28_SaveSizes_WritesEachSizeForTheShopAndReturnsTheStyleTotal()
         {
             var result = SaveSizes(false, new[] { new { sizeid = "S", depot_id = "D1", nums = 3 }, new { sizeid = "M", depot_id = "D1", nums = 4 } },
-                new[] { new { id = "K1" } }, new[] { new { nums = 1 } }, new[] { new { nums = 2 } }, new[] { new { nums = 3 } },
+                new[] { new { id = "K1" } }, new[] { new { nums = 1 } }, new[] { new { nums = 2 } },
                 new[] { new { id = "K2" } }, None, new[] { new { nums = 0 } }, new[] { new { nums = 7 } });
 
             Assert.True(result.Success());
@@ -176,11 +177,12 @@ namespace DALTENIA.TelriNix.Tests
 
         [Theory]
         [InlineData(-2, "不允许为负数！")]
-        [InlineData(9, "分货数不能超出区域仓的可配数,差异：-1\n[款式编号]ST-01\n[颜色]01\n[尺码]S")]
-        public void SaveSizes_SoftFailure_GivesThePreviousQuantityAndWritesNothing(int nums, string message)
+        [InlineData(9, "分货数不能超出区域仓的可配数,差异：-1\n[款式编号]ST-01\n[颜色]01\n[尺码]M")]
+        public void SaveSizes_SoftFailure_GivesThePreviousQuantityAndWritesNoSize(int nums, string message)
         {
-            var result = SaveSizes(true, new[] { new { sizeid = "S", depot_id = "D1", nums } },
-                new[] { new { id = "K1" } }, new[] { new { nums = 1 } }, new[] { new { nums = 2 } });
+            // The size that fails comes after one that passes; neither is saved.
+            var result = SaveSizes(true, new[] { new { sizeid = "S", depot_id = "D1", nums = 3 }, new { sizeid = "M", depot_id = "D1", nums } },
+                new[] { new { id = "K1" } }, None, None, new[] { new { id = "K2" } }, new[] { new { nums = 1 } }, new[] { new { nums = 2 } });
 
             Assert.False(result.Success());
             Assert.Equal(message, result.Message());
@@ -273,6 +275,7 @@ namespace DALTENIA.TelriNix.Tests
             Assert.False(result.Success());
             Assert.Equal(message, result.Message());
             Assert.Empty(result.Db("Update"));
+            if (fault == "stock") Assert.Matches(@"where a\.code=@code\s+group by a\.clothing_id\s+HAVING", Sql(result.Db("Query")[2]));
         }
 
         [Theory]

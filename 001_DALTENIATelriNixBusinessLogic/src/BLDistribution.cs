@@ -840,17 +840,17 @@ where a.id=@style_code;
 update a
 set a.nums=a.nums+{2}
 from u_fh_quotasub a
-where a.code=@code and a.depot_id={0} and a.clothing_id={1}
-", obj.GetString("depot_id"), clothing_id, akp));
+where a.code=@code and a.depot_id='{0}' and a.clothing_id='{1}'
+", sqlstr(obj.GetString("depot_id")), sqlstr(clothing_id), akp));
                                 }
                                 else
                                 {
                                     savesql.Append(string.Format(@"
 insert into u_fh_quotasub(id,code,style_code,depot_id,clothing_id,nums)
-select dbo.func_newid(),@code,b.id,{0},{1},{2}
+select dbo.func_newid(),@code,b.id,'{0}','{1}',{2}
 from b_clothing a inner join u_fh_quotastyle b on(a.style_id=b.style_id and b.code=@code)
-where a.id={1}
-", obj.GetString("depot_id"), clothing_id, akp));
+where a.id='{1}'
+", sqlstr(obj.GetString("depot_id")), sqlstr(clothing_id), akp));
                                 }
 
                             }
@@ -911,8 +911,8 @@ where a.id={1}
                         }
                         savesql.Append(string.Format(@"
 insert into u_fh_quotasub(id,code,style_code,depot_id,clothing_id,nums)
-select dbo.func_newid(),@code,{3},{0},{1},{2}
-", fhdepot_id, clothing_id, ak, style_code));
+select dbo.func_newid(),@code,'{3}','{0}','{1}',{2}
+", sqlstr(fhdepot_id), sqlstr(clothing_id), ak, sqlstr(style_code)));
 
 
                     }

@@ -363,7 +363,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     {
                         int nums = item.GetInt32("nums");
                         string clothing_id=item.GetString("clothing_id");
-                        if (nums > 0)
+                        if (nums != 0)
                         {
                             if (nums < 0)
                             {

@@ -44,7 +44,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 DAIndentStyle da = new DAIndentStyle();
 
                 //所有款式向后顺移一位
-                da.UpdataIndentStyleXuhaoAdd(db, self.Get("xuhao").Value);
+                da.UpdataIndentStyleXuhaoAdd(db, self.Get("xuhao").Value, self.Get("brand_id").Value);
 
                 //插入新的款式
                 var obj = new
@@ -85,7 +85,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 DAIndentStyle da = new DAIndentStyle();
 
                 //修改当前款式删除之后，比如有：1，2，3，4，5。 删除3之后变成 1，2，3，4   后面几条全部往前移动一位
-                da.UpdataIndentStyleXuhaoDel(db, self.Get("xuhao").Value);
+                da.UpdataIndentStyleXuhaoDel(db, self.Get("xuhao").Value, self.Get("id").Value);
                 da.DeleteIndentStyle(db, self.Get("id").Value);
             }
             return ce;
@@ -159,7 +159,12 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 DAIndentStyle da = new DAIndentStyle();
                 String fileurl = self.Get("fileurl").Value;
                 self.CheckStringParams("地址路径", fileurl, true, 301);
-                String excel = fileurl;
+                String folder = System.IO.Path.GetFullPath(ConfigHelper.GetValue("UploadPath"), AppContext.BaseDirectory);
+                String excel = System.IO.Path.GetFullPath(fileurl, folder);
+                if (!excel.StartsWith(System.IO.Path.TrimEndingDirectorySeparator(folder) + System.IO.Path.DirectorySeparatorChar))
+                {
+                    throw new ResultException("地址路径不在上传目录内！");
+                }
                 String sheetName = null;
                 sheetName = new ExcelTool().GetSheetName(excel);
 

@@ -571,14 +571,16 @@ set a.b_nums=(select sum(b.nums) from u_fh_quotasub b where b.code=@code and b.s
 from u_fh_quotastyle a 
 where a.id=@style_code;
 ");
-
-                            db.BeginTransaction();
-                            das.SaveSub(db, sql.ToString(), id, style_id, style_code, depot_id, color_id);
-                            db.Commit();
-
-                            Int32 nums2 = das.GetBCNUMS(db, id, style_id).GetInt32("nums");
-                            cde.Data = nums2.ToString();
                         }
+                    }
+                    if (sql.Length > 0)
+                    {
+                        db.BeginTransaction();
+                        das.SaveSub(db, sql.ToString(), id, style_id, style_code, depot_id, color_id);
+                        db.Commit();
+
+                        Int32 nums2 = das.GetBCNUMS(db, id, style_id).GetInt32("nums");
+                        cde.Data = nums2.ToString();
                     }
                 }
             }
@@ -1036,9 +1038,10 @@ where a.code='{2}' and a.style_code='{1}';
                     }
 
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     cde.Success = false;
+                    cde.MessageInfo = e.Message;
                 }
             }
             return cde;

@@ -52,7 +52,7 @@ FROM u_fh_quota a left join b_depot b on a.setdepot_id=b.id
                 if (p.CheckParameter("filter_setdpt")) { sb.AppendFormat(@" and exists({0})", p.GetSetdpt(1, "a.setdepot_id")); }
                 if (p.CheckParameter("filter_getdpt")) { }
             }
-            if (p.CheckParameter("filter_style")) { sb.AppendFormat(" AND EXISTS(SELECT top 1 1 FROM (SELECT code FROM dbo.u_quotastyle a WHERE exists({0})) b WHERE code=a.id)", p.GetStyle(1, "a.style_id")); }
+            if (p.CheckParameter("filter_style")) { sb.AppendFormat(" AND EXISTS(SELECT top 1 1 FROM (SELECT code FROM dbo.u_fh_quotastyle a WHERE exists({0})) b WHERE code=a.id)", p.GetStyle(1, "a.style_id")); }
             if (p.CheckParameter("filter_search_text"))
             {
                 sb.AppendLine(@" and (b.depotid like '%'+@filter_search_text+'%' 
@@ -737,7 +737,7 @@ INNER JOIN (
         WHERE 1=1
         AND EXISTS (SELECT 1 FROM u_fh_quotastyle m WHERE m.code=@code AND m.style_id=aa.style_id)
         GROUP BY aa.setdepot_id,aa.clothing_id
-) c on (a.id = c.clothing_id)
+) c on (a.id = c.clothing_id and f.id=c.depot_id)
 LEFT JOIN (
         --已分数
         SELECT
@@ -755,6 +755,7 @@ AND EXISTS(SELECT 1 FROM dbo.u_fh_regiondpt aa WHERE aa.states=1 AND aa.depot_id
 AND ISNULL(c.x_nums,0)-ISNULL(d.yf_nums,0)>0
 
 --SELECT * FROM #tmp
+insert into #tmp(typename,nums) values('欠分',0)
 
 declare @sql varchar(max)
 select @sql=isnull(@sql+','+CHAR(13),'')+

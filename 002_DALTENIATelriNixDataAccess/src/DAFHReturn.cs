@@ -101,8 +101,8 @@ b.k_num,
 b.p_num,
 b.zt_num,
 isnull(c.x_nums,0) as x_nums,--需求数(店铺向区域仓做的【订、补、铺、买断、代销】需求数量汇总。)
-isnull(d.db_nums,0) as db_nums,--分货仓库调拨给区域仓的数量汇总(同区调拨)
-isnull(e.hs_nums,0) as hs_nums--回收数量（区域仓调拨给分货仓库）
+0 as db_nums,--分货仓库调拨给区域仓的数量汇总(同区调拨)
+0 as hs_nums--回收数量（区域仓调拨给分货仓库）
 from u_fh_quotastyle as power
 left join b_style a on power.style_id=a.id
 left join (
@@ -398,7 +398,7 @@ FROM u_fh_quota a left join b_depot b on a.setdepot_id=b.id
             }
             if (p.CheckParameter("filter_style"))
             {
-                cmdText.AppendFormat(" AND EXISTS(SELECT top 1 1 FROM (SELECT code FROM dbo.u_quotastyle a WHERE exists({0})) b WHERE code=a.id)", p.GetStyle(1,"a.style_id"));
+                cmdText.AppendFormat(" AND EXISTS(SELECT top 1 1 FROM (SELECT code FROM dbo.u_fh_quotastyle a WHERE exists({0})) b WHERE code=a.id)", p.GetStyle(1,"a.style_id"));
             }
             if (p.CheckParameter("filter_search_text"))
             {

@@ -478,7 +478,7 @@ and a.color_id=@color_id
 ORDER BY c.showorder asc
 ";
             return db.Query(sql, new { 
-                id,
+                code = id,
                 style_id,
                 color_id, 
                 depot_id
@@ -1146,7 +1146,7 @@ FROM u_fh_quota a left join b_depot b on a.setdepot_id=b.id
             }
             if (p.CheckParameter("filter_style"))
             {
-                sql.AppendFormat(" AND EXISTS(SELECT top 1 1 FROM (SELECT code FROM dbo.u_quotastyle a WHERE exists({0})) b WHERE code=a.id)", p.GetStyle(1, "a.style_id"));
+                sql.AppendFormat(" AND EXISTS(SELECT top 1 1 FROM (SELECT code FROM dbo.u_fh_quotastyle a WHERE exists({0})) b WHERE code=a.id)", p.GetStyle(1, "a.style_id"));
             }
             if(p.CheckParameter("filter_search_text"))
             {
@@ -1195,7 +1195,7 @@ LEFT JOIN u_fh_quota b ON a.code=b.id
 left join view_b_stock v on(a.clothing_id=v.clothing_id and v.depot_id=b.setdepot_id)
 LEFT JOIN b_clothing c ON a.clothing_id=c.id
 where a.code=@code
-group by a.depot_id,a.clothing_id
+group by a.clothing_id
 HAVING sum(a.nums)>isnull(MAX(v.p_num),0)
 
 ";

@@ -31,7 +31,7 @@ namespace DALTENIA.TelriNix.DataAccess
             // the fair style list can match on brand, style code and colour code. Example: two
             // order lines of the same style and colour, 3 at 100 and 2 at 100, become znums 5 and
             // spsums 500.
-            s.AppendLine("select g.id,d.brand_id,d.styleid,e.colorid,max(h.merchantid) as merchantid,max(g.s_name) as merchant_name,max(g.depotid) as depotid,max(g.s_name) as depot_name,sum(b.nums) as znums,sum(b.s_price*b.nums) as spsums");
+            s.AppendLine("select g.id,d.brand_id,d.styleid,e.colorid,max(h.merchantid) as merchantid,max(h.s_name) as merchant_name,max(g.depotid) as depotid,max(g.s_name) as depot_name,sum(b.nums) as znums,sum(b.s_price*b.nums) as spsums");
             s.AppendLine("into #temp");
             s.AppendLine("from dbo.u_indent a");
             s.AppendLine("inner join dbo.u_indentsub b on a.id=b.code");
@@ -262,7 +262,7 @@ insert into #bill
 	inner join #dpt b on a.depot_id=b.depot_id
 	where isnull(chk_sure,0)>0 		
 		and ISNULL(sure,0)>0			
-		and convert(char(10),chk_date,126) between @filter_begdate and @filter_enddate
+		and convert(char(10),sure_date,126) between @filter_begdate and @filter_enddate
 		and a.d_type=0
 end
 
@@ -1156,7 +1156,7 @@ BEGIN
 	FROM u_indent a
 	where a.depot_id=@filter_depot_id
 		and isnull(sure,0)>0
-		and convert(char(10),chk_date,126) between @filter_begdate and @filter_enddate
+		and convert(char(10),sure_date,126) between @filter_begdate and @filter_enddate
 		and a.d_type=0
 end
 
@@ -1834,7 +1834,7 @@ BEGIN
 	INNER JOIN dbo.b_depot c ON c.id=b.id
 	WHERE c.parentid=@filter_merchant_id
 		and isnull(sure,0)>0
-		and convert(char(10),chk_date,126) between @filter_begdate and @filter_enddate
+		and convert(char(10),sure_date,126) between @filter_begdate and @filter_enddate
 		and a.d_type=0
 end
 

@@ -49,7 +49,7 @@ USING
 	SELECT t1.id,t1.sizename,t2.id AS brand_id
 	FROM dbo.b_size t1
 	INNER JOIN dbo.view_brand t2 ON 1=1
-) AS b ON a.size_id=b.id
+) AS b ON a.size_id=b.id AND a.brand_id=b.brand_id
 WHEN NOT MATCHED
 THEN INSERT(id,states,show_sizename,size_id,brand_id)
 VALUES(dbo.func_newid(),0,b.sizename,b.id,b.brand_id);");

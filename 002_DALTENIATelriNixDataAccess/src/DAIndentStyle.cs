@@ -29,14 +29,14 @@ namespace DALTENIA.TelriNix.DataAccess
             return db.Query(sql.ToString(), new { brand_id = p.Get("brand_id").Value });
         }
 
-        public void UpdataIndentStyleXuhaoAdd(DbBase db, string xuhao)
+        public void UpdataIndentStyleXuhaoAdd(DbBase db, string xuhao, string brand_id)
         {
-            db.Execute("UPDATE dbo.c_ata_indent_stylesub SET xuhao=xuhao+1 WHERE xuhao > @xuhao", new { xuhao = xuhao });
+            db.Execute("UPDATE dbo.c_ata_indent_stylesub SET xuhao=xuhao+1 WHERE xuhao > @xuhao AND brand_id=@brand_id", new { xuhao = xuhao, brand_id = brand_id });
         }
 
-        public void UpdataIndentStyleXuhaoDel(DbBase db, string xuhao)
+        public void UpdataIndentStyleXuhaoDel(DbBase db, string xuhao, string id)
         {
-            db.Execute("UPDATE dbo.c_ata_indent_stylesub SET xuhao=xuhao-1 WHERE xuhao > @xuhao", new { xuhao = xuhao });
+            db.Execute("UPDATE dbo.c_ata_indent_stylesub SET xuhao=xuhao-1 WHERE xuhao > @xuhao AND brand_id=(SELECT brand_id FROM dbo.c_ata_indent_stylesub WHERE id=@id)", new { xuhao = xuhao, id = id });
         }
 
         public void AddIndentStyle(DbBase db, object data)
@@ -67,7 +67,7 @@ namespace DALTENIA.TelriNix.DataAccess
             try
             {
                 string connectionString2 = "Provider = Microsoft.Ace.OLEDB.12.0;Data Source = " + excelFile + ";Extended Properties='Excel 12.0;HDR=No;IMEX=1;'";
-                OleDbConnection oleDbConnection = new OleDbConnection(connectionString2);
+                using OleDbConnection oleDbConnection = new OleDbConnection(connectionString2);
                 oleDbConnection.Open();
                 OleDbDataAdapter oleDbDataAdapter = new OleDbDataAdapter(string.Format("select * from [{0}$]", sheetName), connectionString2);
                 oleDbDataAdapter.Fill(dataSet, temp_excel);
@@ -84,8 +84,8 @@ namespace DALTENIA.TelriNix.DataAccess
                     sqlConnection.Open();
                     SqlCommand sqlCommand = sqlConnection.CreateCommand();
                     sqlCommand.CommandText = text;
-                    sqlCommand.ExecuteNonQuery();
                     sqlCommand.CommandTimeout = 8;
+                    sqlCommand.ExecuteNonQuery();
                     sqlConnection.Close();
                 }
                 dataSet.Tables[0].Rows.RemoveAt(0);

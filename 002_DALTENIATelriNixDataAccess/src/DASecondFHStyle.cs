@@ -1798,7 +1798,7 @@ FROM u_fh_quota a left join b_depot b on a.setdepot_id=b.id
             //款式关键字过滤
             if (p.CheckParameter("filter_style"))
             {
-                sql.AppendFormat(" AND EXISTS(SELECT top 1 1 FROM (SELECT code FROM dbo.u_quotastyle a WHERE exists({0})) b WHERE code=a.id)", p.GetStyle(1, "a.style_id"));
+                sql.AppendFormat(" AND EXISTS(SELECT top 1 1 FROM (SELECT code FROM dbo.u_fh_quotastyle a WHERE exists({0})) b WHERE code=a.id)", p.GetStyle(1, "a.style_id"));
             }
 
             //关键词
@@ -1903,9 +1903,8 @@ where a.id=@id
         /// <returns></returns>
         public DbArray checkpnum(DbBase db, string id)
         {
-            // Lists the SKUs where one shop's quantity on this bill exceeds the issuing
-            // warehouse's allocatable stock (p_num, or 0 when absent). Grouping is per shop, so
-            // two shops that each fit but together exceed stock pass this check.
+            // Lists the SKUs where the shops' total quantity on this bill exceeds the issuing
+            // warehouse's allocatable stock (p_num, or 0 when absent).
             string sql = @"
 select a.clothing_id ,max(c.styleid) AS styleid
 from u_fh_quotasub a
@@ -1913,7 +1912,7 @@ LEFT JOIN u_fh_quota b ON a.code=b.id
 left join view_b_stock v on(a.clothing_id=v.clothing_id and v.depot_id=b.setdepot_id)
 LEFT JOIN b_clothing c ON a.clothing_id=c.id
 where a.code=@code
-group by a.depot_id,a.clothing_id
+group by a.clothing_id
 HAVING sum(a.nums)>isnull(MAX(v.p_num),0)
 
 ";
