@@ -48,8 +48,8 @@ namespace DALTENIA.TelriNix.Tests
                 rows = new[] { new[] { new { id = "B1", cr_date = "2024-03-01" }, new { id = "B2", cr_date = "2024-03-02" } } },
             });
             Assert.Equal(new[] { "B2", "B1" }, list.Data().Select(r => (string)r["id"]));
-            Assert.Contains("FROM dbo.u_fh_quotastyle a WHERE exists(", Sql(list.Db("PageQuery").Single()));
             var sql = Sql(list.Db("PageQuery").Single());
+            Assert.Contains("FROM dbo.u_fh_quotastyle a WHERE exists(", sql);
             Assert.Contains("a.dtype=3", sql);
             Assert.Contains("a.cr_name", sql);
         }
