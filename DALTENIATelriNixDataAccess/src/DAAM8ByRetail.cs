@@ -6,12 +6,12 @@ namespace DALTENIA.TelriNix.DataAccess
     {
         public void SyncRetailDataByAll(DbBase db)
         {
-            ((DbFactory) db).Execute("EXEC dbo.proc_F100RetailToAm8ByAll", new object[0]);
+            db.Execute("EXEC dbo.proc_F100RetailToAm8ByAll");
         }
 
         public void SyncRetailDataByDay(DbBase db)
         {
-            ((DbFactory) db).Execute("EXEC dbo.proc_F100RetailToAm8ByDay", new object[0]);
+            db.Execute("EXEC dbo.proc_F100RetailToAm8ByDay");
         }
     }
 }

@@ -32,7 +32,7 @@ b.depotid,b.s_name as depotname
 FROM u_fh_regiondpt a
 LEFT JOIN b_depot b ON a.depot_id=b.id
 ORDER BY a.showorder asc");
-            return (db as DbFactory).Query(cmdText.ToString(), new { });
+            return db.Query(cmdText.ToString(), new { });
         }
         public void HSSelectStyle(DbBase db,string powerdb, string userid,string username,string id, string depot_id)
         {
@@ -84,7 +84,7 @@ WHEN MATCHED THEN UPDATE SET t.x_nums=s.x_nums,t.m_nums=s.db_nums-s.hs_nums,t.q_
 WHEN NOT MATCHED
 THEN INSERT(id,code,style_id,j_price,x_nums,m_nums,q_nums,b_nums,k_num,p_num,zt_num)
 VALUES(dbo.func_newid(),s.code,s.style_id,s.x_price,s.x_nums,s.db_nums-s.hs_nums,s.x_nums-ISNULL((s.db_nums-s.hs_nums),0),0,s.k_num,s.p_num,s.zt_num);", powerdb, userid,username, id, depot_id);
-            (db as DbFactory).Execute(cmdText, new { id, depot_id });
+            db.Execute(cmdText, new { id, depot_id });
         }
         public void HSRefreshStyleNums(DbBase db, string powerdb, string userid, string username, string id, string setdepot_id)
         {
@@ -142,7 +142,7 @@ from u_fh_quotastyle a
 where a.code=@id;
 
 ", powerdb, userid, username, id, setdepot_id);
-            (db as DbFactory).Execute(cmdText, new { id, setdepot_id });
+            db.Execute(cmdText, new { id, setdepot_id });
         }
         /// <summary>
         /// 获取款式颜色各尺码的目前库存、可配库存和本次回收
@@ -217,7 +217,7 @@ SELECT @sql='select [itemname] as [款式尺码],'+@sql+',sum([nums]) as [小计
 --PRINT @sql
 EXEC(@sql)
 ");
-            return (db as DbFactory).Query(cmdText, new { code = id, depot_id, style_id, color_id });
+            return db.Query(cmdText, new { code = id, depot_id, style_id, color_id });
         }
         /// <summary>
         /// 获取款式尺码
@@ -239,7 +239,7 @@ left join b_clothing c on (c.style_id=a.style_id and c.color_id=@color_id and a.
 where a.style_id=@style_id 
 order by b.showorder asc
 ";
-            return (db as DbFactory).Query(cmdText, new { style_id, color_id });
+            return db.Query(cmdText, new { style_id, color_id });
         }
         public DbArray GetStyleColorSYKP(DbBase db, string id, string depot_id, string style_id, string color_id)
         {
@@ -266,7 +266,7 @@ where a.style_id=@style_id
 and a.color_id=@color_id
 ORDER BY c.showorder asc
 ";
-            return (db as DbFactory).Query(cmdText, new { code = id,style_id,color_id,depot_id});
+            return db.Query(cmdText, new { code = id,style_id,color_id,depot_id});
         }
         public DbArray GetRegionHSDetail(DbBase db,string id, string style_id,string color_id)
         {
@@ -326,7 +326,7 @@ and c.color_id=@color_id
 
 select * from #tmp;
 ");
-            return (db as DbFactory).Query(cmdText, new { code = id, style_id,color_id });
+            return db.Query(cmdText, new { code = id, style_id,color_id });
         }
         /// <summary>
         /// 获取单据信息
@@ -343,7 +343,7 @@ b.s_name as setdepotname
 from u_fh_quota a left join b_depot b on a.setdepot_id=b.id
 where a.id=@id
 ");
-            return (db as DbFactory).Single(cmdText, new { id });
+            return db.Single(cmdText, new { id });
         }
         public DbPageTable GetBillsPager(DbBase db, DbPageTable pt, CloudParamEntity p)
         {
@@ -412,7 +412,7 @@ FROM u_fh_quota a left join b_depot b on a.setdepot_id=b.id
             //设置primaryKey
             pt.PrimaryKey = "cr_date desc";
             //返回结果
-            return (db as DbFactory).PageQuery(pt, new
+            return db.PageQuery(pt, new
             {
                 filter_states = p.Get("filter_states").ToInt32(),
                 filter_begdate = p.Get("filter_begdate").Value,
@@ -423,7 +423,7 @@ FROM u_fh_quota a left join b_depot b on a.setdepot_id=b.id
         }
         public void SaveHSBill(DbBase db, object data)
         {
-            (db as DbFactory).Insert("u_fh_quota", data);
+            db.Insert("u_fh_quota", data);
         }
         public void DelSelectStyles(DbBase db, string id,string powerdb, string userid, string username)
         {
@@ -434,7 +434,7 @@ where code=@id and style_id in(
     where power.access = 1 and power.selection=1
 )
 ",powerdb,userid,username);
-            (db as DbFactory).Execute(cmdText, new { id });
+            db.Execute(cmdText, new { id });
         }
         public int DelSub1(DbFactory db, string code)
         {
@@ -483,15 +483,15 @@ and style_code not in
     where aa.code=@id
 )
 ",powerdb,userid, username, id, depot_id);
-            (db as DbFactory).Execute(cmdText, new { id });
+            db.Execute(cmdText, new { id });
         }
         public void SaveSub(DbBase db, string sql, string code, string style_id, string style_code, string depot_id, string color_id)
         {
-            (db as DbFactory).Execute(sql, new { code, style_id, style_code, depot_id, color_id });
+            db.Execute(sql, new { code, style_id, style_code, depot_id, color_id });
         }
         public void UpdateHSBill(DbBase db, object data, string id)
         {
-            (db as DbFactory).Update("u_fh_quota", data, new { id });
+            db.Update("u_fh_quota", data, new { id });
         }
         public DbArray GetHSStyle(DbBase db, string code,string depot_id)
         {
@@ -550,7 +550,7 @@ LEFT JOIN
     GROUP BY cc.style_id
 ) d on a.style_id=d.style_id
 ");
-            return (db as DbFactory).Query(cmdText, new
+            return db.Query(cmdText, new
             {
                 code,
                 depot_id
@@ -562,7 +562,7 @@ LEFT JOIN
 delete from u_fh_quotastyle where charindex(',' + cast(id as nvarchar(100)) + ',', ',' + @ids + ',') > 0;
 delete from u_fh_quotasub where charindex(',' + cast(style_code as nvarchar(100)) + ',', ',' + @ids + ',') > 0;
 ";
-            return (db as DbFactory).Query(cmdText, new { ids = JoinIdList(ids) });
+            return db.Query(cmdText, new { ids = JoinIdList(ids) });
         }
         private static string JoinIdList(string ids)
         {
@@ -580,7 +580,7 @@ delete from u_fh_quotasub where charindex(',' + cast(style_code as nvarchar(100)
             string cmdText = string.Format(@"
 select [states] from {0} where id=@id; 
 ", tablename);
-            return (db as DbFactory).Single(cmdText, new { id });
+            return db.Single(cmdText, new { id });
         }
         public void AutoHSSave(DbBase db,string id)
         {
@@ -623,11 +623,11 @@ WHEN NOT MATCHED THEN INSERT(id,code,style_code,depot_id,clothing_id,nums)VALUES
 WHEN MATCHED THEN UPDATE SET t.nums=s.nums;
 
 ");
-            (db as DbFactory).Execute(cmdText, new { code = id });
+            db.Execute(cmdText, new { code = id });
         }
         public int HSDel(DbBase db,string id)
         {
-            return (db as DbFactory).Execute(@"
+            return db.Execute(@"
 delete from u_fh_quota where id=@id;
 delete from u_fh_quotastyle where code=@id;
 delete from u_fh_quotasub where code=@id;
@@ -635,7 +635,7 @@ delete from u_fh_quotasub where code=@id;
         }
         public int edit(DbBase db, object values, object where)
         {
-            return (db as DbFactory).Update("u_fh_quota", values, where);
+            return db.Update("u_fh_quota", values, where);
         }
         public DbArray checkpnum(DbBase db, string id)
         {
@@ -650,11 +650,11 @@ group by a.depot_id,a.clothing_id
 HAVING sum(a.nums)>isnull(MAX(v.p_num),0)
 
 ";
-            return (db as DbFactory).Query(cmdText, new { code = id });
+            return db.Query(cmdText, new { code = id });
         }
         public void createMoveBill(DbBase db, string sql)
         {
-            (db as DbFactory).Execute(sql, new { });
+            db.Execute(sql, new { });
         }
         public DbArray getHSMXBsizes(DbBase db, string code)
         {
@@ -684,7 +684,7 @@ LEFT JOIN dbo.b_depot h ON g.depot_id=h.id
 WHERE a.code=@code AND h.depotid IS NOT NULL
 ORDER BY f.showorder
 ";
-            return (db as DbFactory).Query(cmdText, new
+            return db.Query(cmdText, new
             {
                 code = code
             });
@@ -850,14 +850,14 @@ EXEC(@sql)
 
 
 ";
-            return (db as DbFactory).Query(cmdText, new { code });
+            return db.Query(cmdText, new { code });
         }
         public DbArray GetBillSubs(DbBase db, string tablename,string id)
         {
             string cmdText = string.Format(@"
 select top 1 id from {0} where code=@id and nums>0; 
 ", tablename);
-            return (db as DbFactory).Query(cmdText, new { id });
+            return db.Query(cmdText, new { id });
         }
     }
 }

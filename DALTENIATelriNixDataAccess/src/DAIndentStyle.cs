@@ -61,29 +61,28 @@ namespace DALTENIA.TelriNix.DataAccess
 
         public int TransferData(string excelFile, string sheetName, string connectionString, string temp_excel)
         {
-            int num = 0;
+            int columnCount = 0;
             DataSet dataSet = new DataSet();
-            int result;
             try
             {
-                string connectionString2 = "Provider = Microsoft.Ace.OLEDB.12.0;Data Source = " + excelFile + ";Extended Properties='Excel 12.0;HDR=No;IMEX=1;'";
-                using OleDbConnection oleDbConnection = new OleDbConnection(connectionString2);
+                string excelConnectionString = "Provider = Microsoft.Ace.OLEDB.12.0;Data Source = " + excelFile + ";Extended Properties='Excel 12.0;HDR=No;IMEX=1;'";
+                using OleDbConnection oleDbConnection = new OleDbConnection(excelConnectionString);
                 oleDbConnection.Open();
-                OleDbDataAdapter oleDbDataAdapter = new OleDbDataAdapter(string.Format("select * from [{0}$]", sheetName), connectionString2);
+                OleDbDataAdapter oleDbDataAdapter = new OleDbDataAdapter(string.Format("select * from [{0}$]", sheetName), excelConnectionString);
                 oleDbDataAdapter.Fill(dataSet, temp_excel);
                 oleDbConnection.Close();
-                string text = string.Format("if not exists(select * from sysobjects where name = '{0}') create table {0}(", temp_excel);
-                num = dataSet.Tables[0].Columns.Count;
+                string createTableSql = string.Format("if not exists(select * from sysobjects where name = '{0}') create table {0}(", temp_excel);
+                columnCount = dataSet.Tables[0].Columns.Count;
                 foreach (DataColumn dataColumn in dataSet.Tables[0].Columns)
                 {
-                    text += string.Format("[{0}] varchar(255),", dataColumn.ColumnName);
+                    createTableSql += string.Format("[{0}] varchar(255),", dataColumn.ColumnName);
                 }
-                text += "xuhao int identity(1,1) not null)";
+                createTableSql += "xuhao int identity(1,1) not null)";
                 using (SqlConnection sqlConnection = new SqlConnection(connectionString))
                 {
                     sqlConnection.Open();
                     SqlCommand sqlCommand = sqlConnection.CreateCommand();
-                    sqlCommand.CommandText = text;
+                    sqlCommand.CommandText = createTableSql;
                     sqlCommand.CommandTimeout = 8;
                     sqlCommand.ExecuteNonQuery();
                     sqlConnection.Close();
@@ -96,7 +95,7 @@ namespace DALTENIA.TelriNix.DataAccess
                     sqlBulkCopy.DestinationTableName = temp_excel;
                     sqlBulkCopy.WriteToServer(dataSet.Tables[0]);
                 }
-                result = num;
+                return columnCount;
             }
             catch (Exception e)
             {
@@ -106,7 +105,6 @@ namespace DALTENIA.TelriNix.DataAccess
             {
                 GC.Collect();
             }
-            return result;
         }
 
         public void AddIndentStyleExcelTool(DbBase db, string temp_excel, int count, CloudParamEntity p)

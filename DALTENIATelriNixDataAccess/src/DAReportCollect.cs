@@ -12,7 +12,7 @@ namespace DALTENIA.TelriNix.DataAccess
             builder.AppendLine(string.Format("SELECT * FROM {0} (NOLOCK) ", tablename));
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "updatetime asc";
-            return db.PageQuery(pt, new object[] { new { } });
+            return db.PageQuery(pt, new { });
         }
 
         public DbPageTable GetBillsPager(DbFactory db, DbPageTable pt, CloudParamEntity p, string tablename, string begdate, string enddate)
@@ -21,25 +21,25 @@ namespace DALTENIA.TelriNix.DataAccess
             builder.AppendLine(string.Format("SELECT * FROM {0} (NOLOCK) WHERE SURE_DATE BETWEEN @begdate AND @enddate ", tablename));
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "code asc";
-            return db.PageQuery(pt, new object[] { new { begdate = begdate, enddate = enddate } });
+            return db.PageQuery(pt, new { begdate = begdate, enddate = enddate });
         }
 
         public DbObject GetMainItem(DbFactory db, string tablename, string id)
         {
             string sql = string.Format("\r\n--更新明细\r\nSELECT ISNULL(ZNUMS,0) AS znums,ISNULL(SPSUMS,0) AS spsums \r\nFROM {0}\r\nWHERE ID=@id \r\n", tablename);
-            return db.QueryItem(sql, new object[] { new { id = id } });
+            return db.QueryItem(sql, new { id = id });
         }
 
         public DbObject GetMainItem2(DbFactory db, string tablename, string id)
         {
             string sql = string.Format("\r\n--更新明细\r\nSELECT ISNULL(ZNUMS,0) AS znums,ISNULL(SPSUMS,0) AS spsums,ISNULL(GETSPSUMS,0) AS getspsums \r\nFROM {0}\r\nWHERE ID=@id \r\n", tablename);
-            return db.QueryItem(sql, new object[] { new { id = id } });
+            return db.QueryItem(sql, new { id = id });
         }
 
         public DbArray GetBillDetail(DbFactory db, string tablename, string ids)
         {
             string sql = string.Format("SELECT * FROM {0} (NOLOCK) WHERE CODE IN({1})", tablename, ids);
-            return db.Query(sql, new object[] { new { } });
+            return db.Query(sql, new { });
         }
 
         public DbPageTable GetBillsPagerIndepot(DbBase db, DbPageTable pt, CloudParamEntity p)
@@ -62,7 +62,7 @@ namespace DALTENIA.TelriNix.DataAccess
             }
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "sure_date desc";
-            return ((DbFactory) db).PageQuery(pt, new object[] { new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value } });
+            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value });
         }
 
         public DbPageTable GetBillsPagerInventory(DbBase db, DbPageTable pt, CloudParamEntity p, string d_types)
@@ -81,7 +81,7 @@ namespace DALTENIA.TelriNix.DataAccess
             }
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "sure_date desc";
-            return ((DbFactory) db).PageQuery(pt, new object[] { new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value } });
+            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value });
         }
 
         public DbPageTable GetBillsPagerMove(DbBase db, DbPageTable pt, CloudParamEntity p)
@@ -104,7 +104,7 @@ namespace DALTENIA.TelriNix.DataAccess
             }
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "sure_date desc";
-            return ((DbFactory) db).PageQuery(pt, new object[] { new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value } });
+            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value });
         }
 
         public DbPageTable GetBillsPagerMsell(DbBase db, DbPageTable pt, CloudParamEntity p)
@@ -127,7 +127,7 @@ namespace DALTENIA.TelriNix.DataAccess
             }
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "sure_date desc";
-            return ((DbFactory) db).PageQuery(pt, new object[] { new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value } });
+            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value });
         }
 
         public DbPageTable GetBillsPagerOutdepot(DbBase db, DbPageTable pt, CloudParamEntity p)
@@ -150,7 +150,7 @@ namespace DALTENIA.TelriNix.DataAccess
             }
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "sure_date desc";
-            return ((DbFactory) db).PageQuery(pt, new object[] { new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value } });
+            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value });
         }
 
         public DbPageTable GetBillsPagerOutindent(DbBase db, DbPageTable pt, CloudParamEntity p)
@@ -173,7 +173,7 @@ namespace DALTENIA.TelriNix.DataAccess
             }
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "sure_date desc";
-            return ((DbFactory) db).PageQuery(pt, new object[] { new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value } });
+            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value });
         }
 
         public DbPageTable GetBillsPagerOutindentset(DbBase db, DbPageTable pt, CloudParamEntity p)
@@ -196,7 +196,7 @@ namespace DALTENIA.TelriNix.DataAccess
             }
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "sure_date desc";
-            return ((DbFactory) db).PageQuery(pt, new object[] { new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value } });
+            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value });
         }
 
         public DbPageTable GetBillsPagerRetail(DbBase db, DbPageTable pt, CloudParamEntity p)
@@ -215,7 +215,7 @@ namespace DALTENIA.TelriNix.DataAccess
             }
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "sure_date desc";
-            return ((DbFactory) db).PageQuery(pt, new object[] { new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value } });
+            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value });
         }
 
         public DbPageTable GetBillsPagerSell(DbBase db, DbPageTable pt, CloudParamEntity p)
@@ -238,31 +238,31 @@ namespace DALTENIA.TelriNix.DataAccess
             }
             pt.Sql = builder.ToString();
             pt.PrimaryKey = "sure_date desc";
-            return ((DbFactory) db).PageQuery(pt, new object[] { new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value } });
+            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value });
         }
 
         public DbArray QueryBillSubs(DbFactory db, string tablename, string id)
         {
             string sql = string.Format("\r\nSELECT a.id,b.clothingid, c.styleid,c.s_name as stylename,d.colorid,d.colorname,e.sizeid,e.sizename,a.x_price,a.nums,a.discount,a.s_price,a.s_price*a.nums as spsums\r\nFROM {0} A LEFT JOIN B_CLOTHING B ON A.CLOTHING_ID=B.ID\r\nLEFT JOIN B_STYLE C ON B.STYLE_ID=C.ID\r\nLEFT JOIN B_COLOR D ON B.COLOR_ID=D.ID\r\nLEFT JOIN B_SIZE E ON B.SIZE_ID=E.ID\r\nWHERE A.CODE=@id\r\nORDER BY C.STYLEID ASC,D.SHOWORDER ASC,E.SHOWORDER ASC;\r\n", tablename);
-            return db.Query(sql, new object[] { new { id = id } });
+            return db.Query(sql, new { id = id });
         }
 
         public DbArray QueryBillSubs2(DbFactory db, string tablename, string id)
         {
             string sql = string.Format("\r\nSELECT a.id,b.clothingid, c.styleid,c.s_name as stylename,d.colorid,d.colorname,e.sizeid,e.sizename,a.x_price,a.get_x_price,a.nums,\r\na.discount,a.s_price,a.s_price*a.nums as spsums,\r\na.get_discount,a.get_s_price,a.get_s_price*a.nums as get_spsums\r\nFROM {0} A LEFT JOIN B_CLOTHING B ON A.CLOTHING_ID=B.ID\r\nLEFT JOIN B_STYLE C ON B.STYLE_ID=C.ID\r\nLEFT JOIN B_COLOR D ON B.COLOR_ID=D.ID\r\nLEFT JOIN B_SIZE E ON B.SIZE_ID=E.ID\r\nWHERE A.CODE=@id\r\nORDER BY C.STYLEID ASC,D.SHOWORDER ASC,E.SHOWORDER ASC;\r\n", tablename);
-            return db.Query(sql, new object[] { new { id = id } });
+            return db.Query(sql, new { id = id });
         }
 
         public void UpdateBillSub(DbFactory db, string tablename, string id, int nums, decimal discount, decimal s_price)
         {
             string sql = string.Format("\r\n--更新明细\r\nUPDATE A\r\nSET A.nums=@nums,A.DISCOUNT=@discount,A.s_price=@s_price\r\nFROM {0} A\r\nWHERE A.ID=@id;\r\n\r\n--删除明细为0的\r\nDELETE FROM {0} WHERE NUMS=0;\r\n", tablename);
-            db.Execute(sql, new object[] { new { id = id, nums = nums, discount = discount, s_price = s_price } });
+            db.Execute(sql, new { id = id, nums = nums, discount = discount, s_price = s_price });
         }
 
         public void UpdateBillSub2(DbFactory db, string tablename, string id, int nums, decimal discount, decimal s_price, decimal get_discount, decimal get_s_price)
         {
             string sql = string.Format("\r\n--更新明细\r\nUPDATE A\r\nSET A.nums=@nums,A.DISCOUNT=@discount,A.s_price=@s_price,A.GET_DISCOUNT=@get_discount,A.get_s_price=@get_s_price\r\nFROM {0} A\r\nWHERE A.ID=@id;\r\n\r\n--删除明细为0的\r\nDELETE FROM {0} WHERE NUMS=0;\r\n", tablename);
-            db.Execute(sql, new object[] { new { id = id, nums = nums, discount = discount, s_price = s_price, get_discount = get_discount, get_s_price = get_s_price } });
+            db.Execute(sql, new { id = id, nums = nums, discount = discount, s_price = s_price, get_discount = get_discount, get_s_price = get_s_price });
         }
 
         public void Update(DbFactory db, string tablename, object data, object where)

@@ -20,7 +20,7 @@ select top 1 id from {0} where code=@id and nums>0;
 "
                 , tablename 
                 );
-            return ((DbFactory)db).Query(sql
+            return db.Query(sql
                 , new { id }
                 );
         }
@@ -39,7 +39,7 @@ b.depotid,b.s_name as depotname
 FROM u_fh_regiondpt a
 LEFT JOIN b_depot b ON a.depot_id=b.id
 ORDER BY a.showorder asc");
-            return ((DbFactory)db).Query(sql.ToString()
+            return db.Query(sql.ToString()
                 , new { }
                 );
         }
@@ -99,7 +99,7 @@ WHEN NOT MATCHED BY SOURCE AND t.code=@code THEN DELETE;
                 , depot_id
                 );
 
-            ((DbFactory)db).Execute(sql
+            db.Execute(sql
                 , new { code = id, depot_id }
                 );
         }
@@ -119,7 +119,7 @@ where code=@id and depot_id in(
                 , userid
                 , username
                 );
-            ((DbFactory)db).Execute(sql
+            db.Execute(sql
                 , new { id }
                 );
         }
@@ -137,7 +137,7 @@ where code=@id and style_id in(
                 , userid
                 , username
                 );
-            ((DbFactory)db).Execute(sql
+            db.Execute(sql
                 , new { id }
                 );
         }
@@ -295,7 +295,7 @@ WHEN MATCHED THEN UPDATE SET t.nums=s.nums;
 
 "
                 );
-            ((DbFactory)db).Execute(sql
+            db.Execute(sql
                 , new { code = id, depot_id }
                 );
         }
@@ -431,7 +431,7 @@ EXEC(@sql)
 
 "
                 );
-            return ((DbFactory)db).Query(sql
+            return db.Query(sql
                 , new { code = id, depot_id = setdepot_id }
                 );
         }
@@ -586,7 +586,7 @@ SELECT @sql='select [itemcode] as [类型编号], [itemname] as [类型名称],'
 EXEC(@sql)
 "
                 );
-            return ((DbFactory)db).Query(sql
+            return db.Query(sql
                 , new { code = id, depot_id, style_id, color_id }
                 );
         }
@@ -605,7 +605,7 @@ left join b_clothing c on (c.style_id=a.style_id and c.color_id=@color_id and a.
 where a.style_id=@style_id 
 order by b.showorder asc
 ";
-            return ((DbFactory)db).Query(sql, new { style_id, color_id });
+            return db.Query(sql, new { style_id, color_id });
         }
 
         /// <summary>
@@ -666,7 +666,7 @@ when matched then update set t.x_price=s.x_price,t.j_price=s.j_price,t.s_price=s
 
 
 ";
-            ((DbFactory)db).Execute(sql, new { id });
+            db.Execute(sql, new { id });
         }
 
         /// <summary>
@@ -724,7 +724,7 @@ select * from #tmp
 when matched then update set t.x_price=s.x_price,t.j_price=s.j_price,t.s_price=s.s_price,t.discount=s.discount;
 
 ";
-            ((DbFactory)db).Execute(sql, new { id });
+            db.Execute(sql, new { id });
         }
 
         /// <summary>
@@ -782,7 +782,7 @@ select * from #tmp
 when matched then update set t.x_price=s.x_price,t.j_price=s.j_price,t.s_price=s.s_price,t.discount=s.discount;
 
 ";
-            ((DbFactory)db).Execute(sql, new { id });
+            db.Execute(sql, new { id });
         }
 
         /// <summary>
@@ -814,7 +814,7 @@ left join s_merchant_account d on c.id=d.merchant_id
 where a.cz_id=@id
 order by a.cr_date desc,a.code desc 
 ";
-            return ((DbFactory)db).Query(sql
+            return db.Query(sql
                 , new { id }
                 );
         }
@@ -843,7 +843,7 @@ left join b_style b on a.style_id=b.id
 where a.code=@id
 order by b.styleid asc
 ";
-            return ((DbFactory)db).Query(sql, new { id });
+            return db.Query(sql, new { id });
         }
 
         /// <summary>
@@ -853,7 +853,7 @@ order by b.styleid asc
         /// <param name="sql"></param>
         public void EditQuotaBillStyleDiscount(DbBase db, string sql)
         {
-            ((DbFactory)db).Execute(sql, new { });
+            db.Execute(sql, new { });
         }
 
         //查看每个颜色的SKU可配数量
@@ -884,7 +884,7 @@ where a.style_id=@style_id
 and a.color_id=@color_id
 ORDER BY c.showorder asc
 ";
-            return ((DbFactory)db).Query(sql
+            return db.Query(sql
                 , new { code = id, style_id, color_id, depot_id }
                 );
         }
@@ -909,7 +909,7 @@ and aa.depot_id=@depot_id
 and aa.clothing_id=@clothing_id
 
 ");
-            return ((DbFactory)db).Single(sql
+            return db.Single(sql
                 , new { code, depot_id, clothing_id }
                 );
         }
@@ -968,7 +968,7 @@ GROUP BY b.depot_id,a.id,a.color_id,a.size_id
 SELECT * FROM #tmp;
 "
                 );
-            return ((DbFactory)db).Query(sql
+            return db.Query(sql
                 , new { code = id, depot_id, style_id, color_id }
                 );
         }
@@ -1014,7 +1014,7 @@ where a.code=@code
 
 "
                 );
-            return ((DbFactory)db).Query(sql
+            return db.Query(sql
                 , new { code = id, depot_id, style_id, color_id }
                 );
         }
@@ -1030,7 +1030,7 @@ a.size_id
 from b_clothing a 
 where a.style_id=@style_id;
 ";
-            return ((DbFactory)db).Query(sql, new { style_id });
+            return db.Query(sql, new { style_id });
         }
 
         public DbArray GetNumsInfo(DbBase db, string code, string style_id, string color_id, string depot_id)
@@ -1174,7 +1174,7 @@ EXEC(@sql)
 
 "
                 );
-            DbArray data = ((DbFactory)db).Query(sql
+            DbArray data = db.Query(sql
                 , new { code, depot_id, style_id, color_id }
                 );
 
@@ -1569,7 +1569,7 @@ where a.style_id=@style_id and a.color_id=@color_id
 select * from #tmp;
 "
                 );
-            return ((DbFactory)db).Query(sql
+            return db.Query(sql
                 , new { code = id, depot_id, style_id, color_id }
                 );
 
@@ -1600,7 +1600,7 @@ and a.setdepot_id=@setdepot_id
 and a.depot_id=@depot_id
 and a.style_id=@style_id
 ";
-            return ((DbFactory)db).Query(sql
+            return db.Query(sql
                 , new { setdepot_id, depot_id, style_id }
                 );
         }
@@ -1609,7 +1609,7 @@ and a.style_id=@style_id
         {
             // Quantity of this SKU already placed on the bill for every other shop.
             string sql = "select isnull(sum(a.nums),0) as nums from u_fh_quotasub a where a.code=@code and a.depot_id<>@depot_id and a.clothing_id=@clothing_id";
-            return ((DbFactory)db).Single(sql, new { code, depot_id, clothing_id }
+            return db.Single(sql, new { code, depot_id, clothing_id }
                 );
         }
 
@@ -1714,7 +1714,7 @@ LEFT JOIN
     GROUP BY cc.style_id
 ) d on a.style_id=d.style_id
 ");
-            return ((DbFactory)db).Query(sql
+            return db.Query(sql
                 , new { code, depot_id }
                 );
         }
@@ -1728,7 +1728,7 @@ LEFT JOIN
         public int Del(DbBase db, string id)
         {
             // Removes the bill header and all its child rows, keyed by the same id.
-            return ((DbFactory)db).Execute(@"
+            return db.Execute(@"
 delete from u_fh_quota where id=@id;
 delete from u_fh_quotadpt where code=@id;
 delete from u_fh_quotastyle where code=@id;
@@ -1813,7 +1813,7 @@ FROM u_fh_quota a left join b_depot b on a.setdepot_id=b.id
             pt.Sql = sql.ToString();
             // PrimaryKey carries the paging sort expression, newest first.
             pt.PrimaryKey = "cr_date desc";
-            return ((DbFactory)db).PageQuery(pt
+            return db.PageQuery(pt
                 , new
                 {
                     filter_states = p.Get("filter_states").ToInt32(),
@@ -1832,7 +1832,7 @@ FROM u_fh_quota a left join b_depot b on a.setdepot_id=b.id
         /// <param name="data"></param>
         public void SaveSSBill(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_fh_quota", data);
+            db.Insert("u_fh_quota", data);
         }
 
         /// <summary>
@@ -1851,7 +1851,7 @@ from u_fh_quota a left join b_depot b on a.setdepot_id=b.id
 where a.id=@id
 "
                 );
-            return ((DbFactory)db).Single(sql
+            return db.Single(sql
                 , new { id }
                 );
         }
@@ -1868,7 +1868,7 @@ where a.id=@id
         /// <param name="color_id"></param>
         public void SaveSub(DbBase db, string sql, string code, string style_id, string style_code, string depot_id, string color_id)
         {
-            ((DbFactory)db).Execute(sql, new { code, style_id, style_code, depot_id, color_id }
+            db.Execute(sql, new { code, style_id, style_code, depot_id, color_id }
                 );
         }
 
@@ -1880,7 +1880,7 @@ where a.id=@id
         /// <param name="id"></param>
         public void UpdateSSBill(DbBase db, object data, string id)
         {
-            ((DbFactory)db).Update("u_fh_quota", data, new { id });
+            db.Update("u_fh_quota", data, new { id });
         }
 
         /// <summary>
@@ -1892,7 +1892,7 @@ where a.id=@id
         /// <returns></returns>
         public int edit(DbBase db, object values, object where)
         {
-            return ((DbFactory)db).Update("u_fh_quota", values, where);
+            return db.Update("u_fh_quota", values, where);
         }
 
         /// <summary>
@@ -1916,7 +1916,7 @@ group by a.clothing_id
 HAVING sum(a.nums)>isnull(MAX(v.p_num),0)
 
 ";
-            return ((DbFactory)db).Query(sql, new { code = id });
+            return db.Query(sql, new { code = id });
         }
 
         /// <summary>
@@ -1950,7 +1950,7 @@ group by a.depot_id,a.clothing_id
 HAVING sum(a.nums)>(isnull(MAX(v.nums),0)-isnull(MAX(d.nums),0))
 
 ";
-            return ((DbFactory)db).Query(sql, new { code = id });
+            return db.Query(sql, new { code = id });
         }
 
         /// <summary>
@@ -1959,7 +1959,7 @@ HAVING sum(a.nums)>(isnull(MAX(v.nums),0)-isnull(MAX(d.nums),0))
         /// <param name="db"></param>
         public void createQuotaBill(DbBase db, string sql)
         {
-            ((DbFactory)db).Execute(sql, new { });
+            db.Execute(sql, new { });
         }
 
         /// <summary>
@@ -1972,7 +1972,7 @@ HAVING sum(a.nums)>(isnull(MAX(v.nums),0)-isnull(MAX(d.nums),0))
             string sql = @"
 select * from u_quota where id=@id;
 ";
-            return ((DbFactory)db).Single(sql, new { id });
+            return db.Single(sql, new { id });
         }
     }
 }
