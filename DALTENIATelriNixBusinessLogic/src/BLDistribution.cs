@@ -486,7 +486,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     var obj = new
                     {
                         id = id,
-                        states = 0,
+                        states = (int)enum_u_fh_quota_states.草稿,
                         dtype = enum_u_fh_quota_d_type.区域分货,
                         code = code,
                         setdepot_id = setdepot_id,
@@ -1215,7 +1215,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_
 
                             r = da.edit(db, new
                             {
-                                states = 2,
+                                states = (int)enum_u_fh_quota_states.登账,
                                 verifyed = 2,
                                 enabled = 1,
                                 exec = 1,
@@ -1236,7 +1236,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_
                     case "反审核":
                         if (getstates("u_fh_quota", id) == 1)
                         {
-                            r = da.edit(db, new { states = 0, verifyed = 0, enabled = 0, check_name = self.UserName, check_date = self.GetDate }, new { id = id });
+                            r = da.edit(db, new { states = (int)enum_u_fh_quota_states.草稿, verifyed = 0, enabled = 0, check_name = self.UserName, check_date = self.GetDate }, new { id = id });
                         }
                         else
                         {

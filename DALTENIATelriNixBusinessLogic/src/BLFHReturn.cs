@@ -83,7 +83,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     var data = new
                     {
                         id = id,
-                        states = 0,
+                        states = (int)enum_u_fh_quota_states.草稿,
                         dtype = enum_u_fh_quota_d_type.新建,
                         code = code,
                         setdepot_id = depot_id,
@@ -476,7 +476,7 @@ where a.id=@style_code;
                                 plist = checkpnum(id);
                                 if (plist.Count > 0) { throw new Exception("区域仓库的可配库存超出：" + plist[0].GetString("styleid")); }
 
-                                var chk_sql = new Cloud.Public.DataAccess.system.DASystemFormBill();
+                                var da_chk = new Cloud.Public.DataAccess.system.DASystemFormBill();
                                 //找出回收产生的单据ID
                                 var idlist = new List<string>();
                                 //创建目标仓与商家的对应关系
@@ -503,7 +503,7 @@ where a.id=@style_code;
                                 {
                                     var des_move_id = self.NewId;
                                     idlist.Add(des_move_id);
-                                    var des_code = chk_sql.GetID(dbi, EnumFormType.分货退回, self.UserId, des_move_id);
+                                    var des_code = da_chk.GetID(dbi, EnumFormType.分货退回, self.UserId, des_move_id);
                                     createsql_main.Clear();
                                     createsql_main.Append(string.Format(@"
 insert into u_move(id,states,code,bill,d_type,setmerchant_id,setdepot_id,depot_id,merchant_id,crdate,cr_date,cr_name,chk_date,chk_sure,chk_name,sure,getchk_sure,get_sure,set_date,comment)
@@ -514,14 +514,14 @@ values('{0}',0,'{1}','{2}',11,'{3}','{4}','{5}','{6}','{7}','{7}','{8}','{7}',0,
 
                                     for (int i = 0; i < styles.Count; i++)
                                     {
-                                        var style_id = self.NewId; var box_id = "L" + (i + 1).ToString().PadLeft(5, '0');
+                                        var movestyle_id = self.NewId; var box_id = "L" + (i + 1).ToString().PadLeft(5, '0');
                                         List<DbObject> the_sub = cstyle.FindAll(p => { return p.GetString("style_code") == styles[i].GetString("id") && item.Key == p.GetString("depot_id") && p.GetInt32("nums") > 0; });
                                         if (the_sub != null && the_sub.Count > 0)
                                         {
                                             createsql_style.Append(string.Format(@"
 insert into u_movestyle(id,code,boxid,style_id,j_cost,j_price,x_price,s_price,discount,get_x_price,get_s_price,get_discount)
 select '{0}','{1}','{2}','{3}',a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_price,a.x_price,1 from b_style a where a.id='{3}';
-", SqlText(style_id), SqlText(des_move_id), SqlText(box_id), SqlText(styles[i].GetString("style_id"))));//创建款式
+", SqlText(movestyle_id), SqlText(des_move_id), SqlText(box_id), SqlText(styles[i].GetString("style_id"))));//创建款式
 
                                             //创建尺码
                                             foreach (var sm in cstyle)
@@ -532,7 +532,7 @@ select '{0}','{1}','{2}','{3}',a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_pric
                                                     createsql_style.Append(string.Format(@"
 insert into u_movesub(id,code,style_code,clothing_id,nums,j_cost,j_price,x_price,s_price,discount,get_x_price,get_s_price,get_discount)
 select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_price,a.x_price,1 from b_style a where a.id='{5}';
-", SqlText(csize_id), SqlText(des_move_id), SqlText(style_id), SqlText(sm.GetString("clothing_id")), sm.GetInt32("nums"),
+", SqlText(csize_id), SqlText(des_move_id), SqlText(movestyle_id), SqlText(sm.GetString("clothing_id")), sm.GetInt32("nums"),
 SqlText(styles[i].GetString("style_id"))));
 
                                                 }

@@ -87,7 +87,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     var bill = new
                     {
                         id = id,
-                        states = 0,
+                        states = (int)enum_u_fh_quota_states.草稿,
                         dtype=enum_u_fh_quota_d_type.u_fh,
                         code = code,
                         setdepot_id = setdepot_id,
@@ -501,7 +501,7 @@ where a.id=@style_code;
 
                         db.BeginTransaction();
                         StringBuilder sb = new StringBuilder();
-                        StringBuilder italSQL = new StringBuilder();
+                        StringBuilder detailSQL = new StringBuilder();
 
                         foreach (var item in dicInOutDpt)
                         {
@@ -521,17 +521,17 @@ values('{0}','区域仓分货调整',0,'{1}','{2}',12,'{3}','{4}','{5}','{6}','{
 
                             for (int i = 0; i < stylesDT.Count; i++)
                             {
-                                string cetailID = self.NewId;
-                                string CetailBoxid = "L" + (i + 1).ToString().PadLeft(5, '0');
+                                string detailID = self.NewId;
+                                string DetailBoxid = "L" + (i + 1).ToString().PadLeft(5, '0');
 
-                                List<DbObject> CetailZT = subDT.FindAll(p => p.GetString("style_code") == stylesDT[i].GetString("id") && item.Key == p.GetString("depot_id") && p.GetInt32("nums")>0);
+                                List<DbObject> DetailDT = subDT.FindAll(p => p.GetString("style_code") == stylesDT[i].GetString("id") && item.Key == p.GetString("depot_id") && p.GetInt32("nums")>0);
 
-                                if (CetailZT != null && CetailZT.Count>0)
+                                if (DetailDT != null && DetailDT.Count>0)
                                 {
-                                    italSQL.Append(string.Format(@"
+                                    detailSQL.Append(string.Format(@"
 insert into u_movestyle(id,code,boxid,style_id,j_cost,j_price,x_price,s_price,discount,get_x_price,get_s_price,get_discount)
 select '{0}','{1}','{2}','{3}',a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_price,a.x_price,1 from b_style a where a.id='{3}';
-",cetailID, MoveID, CetailBoxid, SqlText(stylesDT[i].GetString("style_id"))));
+",detailID, MoveID, DetailBoxid, SqlText(stylesDT[i].GetString("style_id"))));
 
                                     foreach (var itemsub in subDT)
                                     {
@@ -539,17 +539,17 @@ select '{0}','{1}','{2}','{3}',a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_pric
                                         {
                                             string movesubid=self.NewId;
 
-                                            italSQL.Append(string.Format(@"
+                                            detailSQL.Append(string.Format(@"
 insert into u_movesub(id,code,style_code,clothing_id,nums,j_cost,j_price,x_price,s_price,discount,get_x_price,get_s_price,get_discount)
 select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_price,a.x_price,1 from b_style a where a.id='{5}';
-",movesubid, MoveID, cetailID, SqlText(itemsub.GetString("clothing_id")), itemsub.GetInt32("nums"), SqlText(stylesDT[i].GetString("style_id"))));
+",movesubid, MoveID, detailID, SqlText(itemsub.GetString("clothing_id")), itemsub.GetInt32("nums"), SqlText(stylesDT[i].GetString("style_id"))));
                                         }
                                     }
                                 }
                             }
                         }
 
-                        da.createMoveBill(db, italSQL.ToString());
+                        da.createMoveBill(db, detailSQL.ToString());
 
                         BLRefreshSummary r = new BLRefreshSummary();
                         DSMove dsm = new DSMove(self.Params);
@@ -600,7 +600,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_
                         #endregion
 
 
-                        cntResult = da.edit(db, new { states = 2, chk_sure = 1, smart_balancecg = 1, chk_name = self.UserName, chk_date = date }, new { id = id });
+                        cntResult = da.edit(db, new { states = (int)enum_u_fh_quota_states.登账, chk_sure = 1, smart_balancecg = 1, chk_name = self.UserName, chk_date = date }, new { id = id });
                         db.Commit();
 
                         break;
@@ -610,7 +610,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_
                         {
                             throw new Exception("非审核状态的单不允许反审核！");
                         }
-                        cntResult = da.edit(db, new { states = 0, chk_sure = 0, smart_balancecg = 0, chk_name = self.UserName, chk_date = self.GetDate }, new { id = id });
+                        cntResult = da.edit(db, new { states = (int)enum_u_fh_quota_states.草稿, chk_sure = 0, smart_balancecg = 0, chk_name = self.UserName, chk_date = self.GetDate }, new { id = id });
                         break;
                     case "反登账":
                         throw new Exception("不允许反登账！");

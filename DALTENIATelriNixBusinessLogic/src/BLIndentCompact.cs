@@ -30,9 +30,9 @@ namespace DALTENIA.TelriNix.BusinessLogic {
                 var data = new DAIndentCompact();
                 var id = self.Get("id").Value;
                 self.CheckStringParams("系统编号", id, true, 301);
-                DbArray array = data.GetIndentCompactSub(db, id);
+                DbArray subs = data.GetIndentCompactSub(db, id);
 
-                root.Data = JsonHelper.ModelToJson<DbArray>(array);
+                root.Data = JsonHelper.ModelToJson<DbArray>(subs);
             }
             return root;
         }

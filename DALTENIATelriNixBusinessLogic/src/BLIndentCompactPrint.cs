@@ -17,9 +17,9 @@ namespace DALTENIA.TelriNix.BusinessLogic {
             var root = new CloudDataEntity();
             using (DbBase db = self.GetDbBase()) {
                 DAIndentCompactPrint data = new DAIndentCompactPrint();
-                DbArray array = data.GetIndentCompactPtintDepot(db, self.Params);
+                DbArray depots = data.GetIndentCompactPtintDepot(db, self.Params);
 
-                root.Data = Cloud.Public.JsonHelper.ModelToJson<DbArray>(array);
+                root.Data = Cloud.Public.JsonHelper.ModelToJson<DbArray>(depots);
             }
             return root;
         }
@@ -32,9 +32,9 @@ namespace DALTENIA.TelriNix.BusinessLogic {
             var root = new CloudDataEntity();
             using (DbBase db = self.GetDbBase()) {
                 DAIndentCompactPrint data = new DAIndentCompactPrint();
-                DbArray array = data.GetIndentCompactPtintMerchant(db, self.Params);
+                DbArray merchants = data.GetIndentCompactPtintMerchant(db, self.Params);
 
-                root.Data = Cloud.Public.JsonHelper.ModelToJson<DbArray>(array);
+                root.Data = Cloud.Public.JsonHelper.ModelToJson<DbArray>(merchants);
             }
             return root;
         }

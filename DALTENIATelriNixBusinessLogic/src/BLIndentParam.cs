@@ -33,7 +33,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
             var root = new CloudDataEntity();
             using (DbBase db = self.GetDbBase())
             {
-                var id_name = new DAIndentParam();
+                var pro = new DAIndentParam();
 
                 // Each of the three inputs is a JSON array and only its first element is used; an
                 // empty array throws here before anything is saved.
@@ -54,7 +54,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 
                 // The id and code of all three style settings are saved in one call, so the three
                 // must be sent together.
-                id_name.SaveIndentStyle(db, st_id, analy_id, date_id, st_type, st_analysis, st_date);
+                pro.SaveIndentStyle(db, st_id, analy_id, date_id, st_type, st_analysis, st_date);
             }
             return root;
         }

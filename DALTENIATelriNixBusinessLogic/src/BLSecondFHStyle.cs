@@ -87,7 +87,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     var model = new
                     {
                         id = id,
-                        states = 0,
+                        states = (int)enum_u_fh_quota_states.草稿,
                         dtype = 3,
                         code = code,
                         setdepot_id = setdepotId,
@@ -768,7 +768,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
                                 }
 
                                 result = p.edit(dp,
-                               new { chk_sure = 1, sure_quota = 1, states = 2, chk_name = self.UserName, chk_date = chk_date },
+                               new { chk_sure = 1, sure_quota = 1, states = (int)enum_u_fh_quota_states.登账, chk_name = self.UserName, chk_date = chk_date },
                                new { id = id });
                                 dp.Commit();
 
@@ -792,7 +792,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
                             if (this.getstates("u_fh_quota", id) == 1)
                             {
                                 result = p.edit(dp,
-                              new { chk_sure = 0, sure_quota = 0, states = 0, chk_name = self.UserName, chk_date = self.GetDate },
+                              new { chk_sure = 0, sure_quota = 0, states = (int)enum_u_fh_quota_states.草稿, chk_name = self.UserName, chk_date = self.GetDate },
                               new { id = id });
                                 break;
                             }
@@ -898,29 +898,29 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
 
                 DbArray ids = JsonHelper.JsonToDbArray(self.Get("ids").Value);
                 BLRefreshSummary dh = new BLRefreshSummary();
-                foreach (var id in ids)
+                foreach (var row in ids)
                 {
-                    String depotId = id.GetString("id");
-                    self.CheckStringParams("单据编号", depotId, true, 301);
+                    String quotaId = row.GetString("id");
+                    self.CheckStringParams("单据编号", quotaId, true, 301);
 
-                    if (this.getstates("u_quota", depotId) > 0)
+                    if (this.getstates("u_quota", quotaId) > 0)
                     {
                         throw new Exception("非草稿状态的单不允许操作！"); ;
                     }
                     dpHs.BeginTransaction();
                     if (typename == "订货折扣")
                     {
-                        das.RefreshDHdis(dpHs, depotId);
+                        das.RefreshDHdis(dpHs, quotaId);
                     }
                     else if (typename == "补货折扣")
                     {
-                        das.RefreshBHdis(dpHs, depotId);
+                        das.RefreshBHdis(dpHs, quotaId);
                     }
                     else if (typename == "铺货折扣")
                     {
-                        das.RefreshPHdis(dpHs, depotId);
+                        das.RefreshPHdis(dpHs, quotaId);
                     }
-                    dh.RefreshQuota(dpHs, depotId);
+                    dh.RefreshQuota(dpHs, quotaId);
                     dpHs.Commit();
                 }
 
