@@ -425,7 +425,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
         /// </summary>
         /// <returns></returns>
         [ApiAttr("business.ata.fh.bill.get", "分货管理-获取分获单")]
-        public CloudDataEntity GetFHBillState()
+        public CloudDataEntity GetFHBill()
         {
             CloudDataEntity result = new CloudDataEntity();
             string id = self.GetDbObject.GetString("id");

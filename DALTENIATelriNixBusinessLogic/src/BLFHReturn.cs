@@ -32,7 +32,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
         #endregion
         #region 获取单据
         [ApiAttr("business.ata.hs.bill.get", "回收管理-获取回收单")]
-        public CloudDataEntity GetHSBillState()
+        public CloudDataEntity GetHSBill()
         {
             var result = new CloudDataEntity();
             var id = self.GetDbObject.GetString("id");

@@ -116,7 +116,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
         /// 刷新单据款式
         /// </summary>
         [ApiAttr("business.ata.tz.bill.refresh", "区域仓分货调整 - 刷新单据")]
-        public CloudDataEntity SSSelectStyle()
+        public CloudDataEntity RefreshBill()
         {
             var output = new CloudDataEntity();
             //1,接收参数
@@ -656,7 +656,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_
         /// 删除单据
         /// </summary>
         [ApiAttr("business.ata.tz.del", "区域仓分货调整-删除")]
-        public CloudDataEntity HSDel()
+        public CloudDataEntity TZDel()
         {
             var output = new CloudDataEntity();
             //1,接收参数
@@ -693,7 +693,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1,a.x_
         /// 删除选择的款
         /// </summary>
         [ApiAttr("business.ata.tzstyle.del", "区域仓分货调整-删除单据款式")]
-        public CloudDataEntity DelBillHSStyle()
+        public CloudDataEntity DelBillTZStyle()
         {
             var output = new CloudDataEntity();
             //1,接收参数

@@ -14,7 +14,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
         /// 查询订货会参数设置
         /// </summary>
         [ApiAttr("business.indentparam.item.get", "查询订货会参数设置")]
-        public CloudDataEntity GetIndentSize() {
+        public CloudDataEntity GetIndentParam() {
             var root = new CloudDataEntity();
             using (DbBase db = self.GetDbBase()) {
                 var pro = new DAIndentParam();               
@@ -28,7 +28,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
         /// 修改订货会参数设置
         /// </summary>
         [ApiAttr("business.indentparam.item.edit", "修改订货会参数设置")]
-        public CloudDataEntity EditIndentStyleStates()
+        public CloudDataEntity SaveIndentParam()
         {
             var root = new CloudDataEntity();
             using (DbBase db = self.GetDbBase())

@@ -198,7 +198,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
         /// </summary>
         /// <returns>处理结果</returns>
         [ApiAttr("business.ata.ss.bill.refresh", "二级分货（按款）- 刷新单据")]
-        public CloudDataEntity SSSelectStyle()
+        public CloudDataEntity RefreshBill()
         {
             CloudDataEntity cde = new CloudDataEntity();
             using (DbPower dpHsEdit = self.GetDbPower())
@@ -1104,7 +1104,7 @@ where a.code='{2}' and a.style_code='{1}';
         /// </summary>
         /// <returns>删除单据</returns>
         [ApiAttr("business.ata.ss.del", "删除")]
-        public CloudDataEntity HSDel()
+        public CloudDataEntity SSDel()
         {
             CloudDataEntity cde = new CloudDataEntity();
             using (DbBase dpHs = self.GetDbBase())
