@@ -17,7 +17,7 @@ namespace DALTENIA.TelriNix.BusinessLogic {
             var root = new CloudDataEntity();
             using (DbBase db = self.GetDbBase()) {
                 DAIndentCompactPrint data = new DAIndentCompactPrint();
-                DbArray depots = data.GetIndentCompactPtintDepot(db, self.Params);
+                DbArray depots = data.GetIndentCompactPrintDepot(db, self.Params);
 
                 root.Data = Cloud.Public.JsonHelper.ModelToJson<DbArray>(depots);
             }
@@ -28,11 +28,11 @@ namespace DALTENIA.TelriNix.BusinessLogic {
         /// 获取结算方
         /// </summary>
         [ApiAttr("business.indentcompact.merchant.get", "获取结算方")]
-        public CloudDataEntity GetIndentCompactPtintMerchant() {
+        public CloudDataEntity GetIndentCompactPrintMerchant() {
             var root = new CloudDataEntity();
             using (DbBase db = self.GetDbBase()) {
                 DAIndentCompactPrint data = new DAIndentCompactPrint();
-                DbArray merchants = data.GetIndentCompactPtintMerchant(db, self.Params);
+                DbArray merchants = data.GetIndentCompactPrintMerchant(db, self.Params);
 
                 root.Data = Cloud.Public.JsonHelper.ModelToJson<DbArray>(merchants);
             }
@@ -59,7 +59,7 @@ namespace DALTENIA.TelriNix.BusinessLogic {
 
                 // The data layer fills the temporary tables; the response returns only their names
                 // so the print layer can read them.
-                data.GetIndentCompactPtintByDepot(db, sMainTable, sSubTable, param);
+                data.GetIndentCompactPrintByDepot(db, sMainTable, sSubTable, param);
 
                 DbObject table = new DbObject();
                 table.Add("main_table", sMainTable);
@@ -86,7 +86,7 @@ namespace DALTENIA.TelriNix.BusinessLogic {
 
                 // Unlike the shop variant, the merchant build also receives the full request
                 // parameters besides the parsed id object.
-                data.GetIndentCompactPtintByMerchant(db, sMainTable, sSubTable, self.Params, param);
+                data.GetIndentCompactPrintByMerchant(db, sMainTable, sSubTable, self.Params, param);
 
                 DbObject table = new DbObject();
                 table.Add("main_table", sMainTable);
@@ -101,7 +101,7 @@ namespace DALTENIA.TelriNix.BusinessLogic {
         /// 货品订单黄金款分析打印标准(按店铺)
         /// </summary>
         [ApiAttr("business.indentcompact.print.depot.analy.get", "货品订单黄金款分析打印标准(按店铺)")]
-        public CloudDataEntity GetIndentComactAnalysisByDepot() {
+        public CloudDataEntity GetIndentCompactAnalysisByDepot() {
             var root = new CloudDataEntity();
             using (DbBase db = self.GetDbBase()) {
                 DAIndentCompactPrint data = new DAIndentCompactPrint();
@@ -114,7 +114,7 @@ namespace DALTENIA.TelriNix.BusinessLogic {
                 String sSubTable3 = self.GetTempTable + "A";
                 DbObject param = Cloud.Public.JsonHelper.JsonToDbObject(self.Params["id"].Value);
 
-                data.GetIndentComactAnalysisByDepot(db, sMainTable, sSubTable, sSubTable2, sSubTable3, self.Params, param);
+                data.GetIndentCompactAnalysisByDepot(db, sMainTable, sSubTable, sSubTable2, sSubTable3, self.Params, param);
 
                 DbObject table = new DbObject();
                 // The client reads the tables by these keys, so renaming a key breaks the print
@@ -131,7 +131,7 @@ namespace DALTENIA.TelriNix.BusinessLogic {
         /// 货品订单黄金款分析打印标准(按结算方)
         /// </summary>
         [ApiAttr("business.indentcompact.print.merchant.analy.get", "货品订单黄金款分析打印标准(按结算方)")]
-        public CloudDataEntity GetIndentComactAnalysisByMerchant() {
+        public CloudDataEntity GetIndentCompactAnalysisByMerchant() {
             var root = new CloudDataEntity();
             using (DbBase db = self.GetDbBase()) {
                 DAIndentCompactPrint data = new DAIndentCompactPrint();
@@ -142,7 +142,7 @@ namespace DALTENIA.TelriNix.BusinessLogic {
                 String sSubTable3 = self.GetTempTable + "A";
                 DbObject param = Cloud.Public.JsonHelper.JsonToDbObject(self.Params["id"].Value);
 
-                data.GetIndentComactAnalysisByMerchant(db, sMainTable, sSubTable, sSubTable2, sSubTable3, self.Params, param);
+                data.GetIndentCompactAnalysisByMerchant(db, sMainTable, sSubTable, sSubTable2, sSubTable3, self.Params, param);
 
                 DbObject table = new DbObject();
                 table.Add("main_table", sMainTable);

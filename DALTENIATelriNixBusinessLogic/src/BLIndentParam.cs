@@ -54,7 +54,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 
                 // The id and code of all three style settings are saved in one call, so the three
                 // must be sent together.
-                pro.SaveIndentStyle(db, st_id, analy_id, date_id, st_type, st_analysis, st_date);
+                pro.SaveIndentParam(db, st_id, analy_id, date_id, st_type, st_analysis, st_date);
             }
             return root;
         }

@@ -44,7 +44,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 DAIndentStyle da = new DAIndentStyle();
 
                 //所有款式向后顺移一位
-                da.UpdataIndentStyleXuhaoAdd(db, self.Get("xuhao").Value, self.Get("brand_id").Value);
+                da.UpdateIndentStyleXuhaoAdd(db, self.Get("xuhao").Value, self.Get("brand_id").Value);
 
                 //插入新的款式
                 var obj = new
@@ -85,7 +85,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 DAIndentStyle da = new DAIndentStyle();
 
                 //修改当前款式删除之后，比如有：1，2，3，4，5。 删除3之后变成 1，2，3，4   后面几条全部往前移动一位
-                da.UpdataIndentStyleXuhaoDel(db, self.Get("xuhao").Value, self.Get("id").Value);
+                da.UpdateIndentStyleXuhaoDel(db, self.Get("xuhao").Value, self.Get("id").Value);
                 da.DeleteIndentStyle(db, self.Get("id").Value);
             }
             return ce;

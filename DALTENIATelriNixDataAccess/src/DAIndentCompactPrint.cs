@@ -18,7 +18,7 @@ namespace DALTENIA.TelriNix.DataAccess
         /// <param name="db"></param>
         /// <param name="p"></param>
         /// <returns></returns>
-        public DbArray GetIndentCompactPtintDepot(DbBase db, CloudParamEntity p)
+        public DbArray GetIndentCompactPrintDepot(DbBase db, CloudParamEntity p)
         {
             SqlBuilderEntity s = new SqlBuilderEntity(db);
             // The SQL below joins #dpt on its id column, and that join is what limits the result
@@ -88,7 +88,7 @@ namespace DALTENIA.TelriNix.DataAccess
         /// <param name="db"></param>
         /// <param name="p"></param>
         /// <returns></returns>
-        public DbArray GetIndentCompactPtintMerchant(DbBase db, CloudParamEntity p)
+        public DbArray GetIndentCompactPrintMerchant(DbBase db, CloudParamEntity p)
         {
             SqlBuilderEntity s = new SqlBuilderEntity(db);
             // Must run before the SQL text is built, because the query joins #dpt.
@@ -144,7 +144,7 @@ namespace DALTENIA.TelriNix.DataAccess
         /// 合同打印工具之汇总表(一)，按订货机构汇总(前有条件筛选)
         /// </summary>
         /// <param name="db"></param>
-        public void GetIndentCompactPtintByDepot(DbBase db, string main_table, string sub_table, DbObject obj)
+        public void GetIndentCompactPrintByDepot(DbBase db, string main_table, string sub_table, DbObject obj)
         {
             // The store id is written straight into #dpt. Only orders of that single store are
             // read, whatever the user's store rights are.
@@ -384,7 +384,7 @@ create clustered index idx_system_xuhao on {0}(xuhao)";
         /// 合同打印工具之汇总表(一)，按客户简称汇总
         /// </summary>
         /// <param name="db"></param>
-        public void GetIndentCompactPtintByMerchant(DbBase db, string main_table, string sub_table, CloudParamEntity p, DbObject obj)
+        public void GetIndentCompactPrintByMerchant(DbBase db, string main_table, string sub_table, CloudParamEntity p, DbObject obj)
         {
             SqlBuilderEntity s = new SqlBuilderEntity(db);
             // The SQL joins #dpt on id together with b_depot, so this call stays before
@@ -633,7 +633,7 @@ create clustered index idx_system_xuhao on " + sub_table + @"(xuhao)");
         /// <param name="db"></param>
         /// <param name="main_table"></param>
         /// <param name="obj"></param>
-        public void GetIndentComactAnalysisByDepot(DbBase db, string main_table, string sub_table1, string sub_table2,
+        public void GetIndentCompactAnalysisByDepot(DbBase db, string main_table, string sub_table1, string sub_table2,
             string sub_table3, CloudParamEntity p, DbObject obj)
         {
             // A plain StringBuilder is used here, so no store-rights setup is added. The batch
@@ -1282,7 +1282,7 @@ create clustered index idx_system_xuhao1 on {0}(tborder)");
         /// <param name="db"></param>
         /// <param name="main_table"></param>
         /// <param name="obj"></param>
-        public void GetIndentComactAnalysisByMerchant(DbBase db, string main_table, string sub_table1, string sub_table2,
+        public void GetIndentCompactAnalysisByMerchant(DbBase db, string main_table, string sub_table1, string sub_table2,
             string sub_table3, CloudParamEntity p, DbObject obj)
         {
             SqlBuilderEntity s = new SqlBuilderEntity(db);

@@ -16,7 +16,7 @@ namespace DALTENIA.TelriNix.DataAccess
             return db.QueryItem(sql.ToString(), new { });
         }
 
-        public void SaveIndentStyle(DbBase db, string st_type_id, string st_analysis_id, string st_date_id, string st_type_code, string st_analysis_code, string st_date_code)
+        public void SaveIndentParam(DbBase db, string st_type_id, string st_analysis_id, string st_date_id, string st_type_code, string st_analysis_code, string st_date_code)
         {
             db.Execute("delete c_ata_indent_param");
             db.Insert("c_ata_indent_param", new { name = "filds", st_type = st_type_id, st_analysis = st_analysis_id, st_date = st_date_id });

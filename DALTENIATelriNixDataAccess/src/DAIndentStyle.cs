@@ -29,12 +29,12 @@ namespace DALTENIA.TelriNix.DataAccess
             return db.Query(sql.ToString(), new { brand_id = p.Get("brand_id").Value });
         }
 
-        public void UpdataIndentStyleXuhaoAdd(DbBase db, string xuhao, string brand_id)
+        public void UpdateIndentStyleXuhaoAdd(DbBase db, string xuhao, string brand_id)
         {
             db.Execute("UPDATE dbo.c_ata_indent_stylesub SET xuhao=xuhao+1 WHERE xuhao > @xuhao AND brand_id=@brand_id", new { xuhao = xuhao, brand_id = brand_id });
         }
 
-        public void UpdataIndentStyleXuhaoDel(DbBase db, string xuhao, string id)
+        public void UpdateIndentStyleXuhaoDel(DbBase db, string xuhao, string id)
         {
             db.Execute("UPDATE dbo.c_ata_indent_stylesub SET xuhao=xuhao-1 WHERE xuhao > @xuhao AND brand_id=(SELECT brand_id FROM dbo.c_ata_indent_stylesub WHERE id=@id)", new { xuhao = xuhao, id = id });
         }
