@@ -827,8 +827,7 @@ where a.id=@style_code;
                         if (needfh > 0)
                         {
                             //存在需求 
-                            int akp = 0;
-                            akp = needfh < p_num ? needfh : p_num;
+                            int akp = needfh < p_num ? needfh : p_num;
 
                             kpobj.Set("p_num", p_num - akp);
 

@@ -391,7 +391,6 @@ namespace DALTENIA.TelriNix.BusinessLogic
 
                     //3,执行逻辑
                     var sql = "";
-                    sql = "";
                     foreach (var item in subData)
                     {
                         if (item.GetInt32("nums") >= 0)

@@ -165,8 +165,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 {
                     throw new ResultException("地址路径不在上传目录内！");
                 }
-                String sheetName = null;
-                sheetName = new ExcelTool().GetSheetName(excel);
+                String sheetName = new ExcelTool().GetSheetName(excel);
 
                 String databaseconnection = ConfigHelper.GetValue("DbTemp");
                 String tablename = self.GetTempTable;

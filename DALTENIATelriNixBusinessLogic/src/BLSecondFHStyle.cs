@@ -258,8 +258,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                         if (f < q && kpnum > 0)
                         {
                             Int32 x = q - f;
-                            Int32 qq = 0;
-                            qq = Math.Min(x, kpnum);//修改库存
+                            Int32 qq = Math.Min(x, kpnum);//修改库存
                             kprow.Set("p_num", kpnum - qq);
                             if (qq > 0)
                             {
