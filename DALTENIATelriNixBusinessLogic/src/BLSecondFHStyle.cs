@@ -29,15 +29,15 @@ namespace DALTENIA.TelriNix.BusinessLogic
             String id = self.GetDbObject.GetString("id");
             self.CheckStringParams("单据id", id, true, 301);
 
-            using (DbBase dpHsDpts = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 DASecondFHStyle das = new DASecondFHStyle();
-                DbObject o = das.GetBillInfo(dpHsDpts, id);
+                DbObject o = das.GetBillInfo(db, id);
 
                 DbObject result = new DbObject();
                 if (o != null)
                 {
-                    DbArray a = das.GetSSStyle(dpHsDpts, id, o.GetString("setdepot_id"));
+                    DbArray a = das.GetSSStyle(db, id, o.GetString("setdepot_id"));
                     result.Set("main", o);
                     result.Set("styles", a);
                     cde.Data = JsonHelper.ModelToJson(result);
@@ -58,7 +58,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
         {
             CloudDataEntity cde = new CloudDataEntity();
 
-            using (DbBase dpHsDpts = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 DASecondFHStyle das = new DASecondFHStyle();
                 DASystemFormBill dsfb = new DASystemFormBill();
@@ -73,7 +73,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 var selltype = self.GetDbObject.GetString("selltype");
                 if (!String.IsNullOrEmpty(id))
                 {
-                    das.UpdateSSBill(dpHsDpts, new
+                    das.UpdateSSBill(db, new
                     {
                         setdepot_id = setdepotId,
                         comment = comment,
@@ -83,7 +83,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 else
                 {
                     id = this.self.NewId;
-                    code = dsfb.GetID(dpHsDpts, EnumFormType.formSSTypeUFHQuota, this.self.UserId, id);
+                    code = dsfb.GetID(db, EnumFormType.formSSTypeUFHQuota, this.self.UserId, id);
                     var model = new
                     {
                         id = id,
@@ -99,7 +99,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                         selltype = selltype,
                     };
 
-                    das.SaveSSBill(dpHsDpts, model);
+                    das.SaveSSBill(db, model);
                 }
                 DbObject result = new DbObject();
                 result.Set("id", id);
@@ -117,9 +117,9 @@ namespace DALTENIA.TelriNix.BusinessLogic
         {
             CloudDataEntity cde = new CloudDataEntity();
 
-            using (DbPower dpHsEdit = self.GetDbPower())
+            using (DbPower dbPower = self.GetDbPower())
             {
-                using (DbBase dpHs = self.GetDbBase())
+                using (DbBase db = self.GetDbBase())
                 {
 
                     DASecondFHStyle das = new DASecondFHStyle();
@@ -135,12 +135,12 @@ namespace DALTENIA.TelriNix.BusinessLogic
                         throw new Exception("非草稿状态的单不允许操作！"); ;
                     }
 
-                    dpHs.BeginTransaction();
-                    das.Calc(dpHs, dpHsEdit.Database, self.UserId, self.UserName, id, depot_id);
-                    das.DelSub1(dpHs, id);
-                    das.DelSub2(dpHs, id, depot_id);
+                    db.BeginTransaction();
+                    das.Calc(db, dbPower.Database, self.UserId, self.UserName, id, depot_id);
+                    das.DelSub1(db, id);
+                    das.DelSub2(db, id, depot_id);
 
-                    dpHs.Commit();
+                    db.Commit();
                 }
             }
             return cde;
@@ -154,9 +154,9 @@ namespace DALTENIA.TelriNix.BusinessLogic
         {
             CloudDataEntity cde = new CloudDataEntity();
 
-            using (DbPower dpHsEdit = self.GetDbPower())
+            using (DbPower dbPower = self.GetDbPower())
             {
-                using (DbBase dpHs = self.GetDbBase())
+                using (DbBase db = self.GetDbBase())
                 {
                     DASecondFHStyle das = new DASecondFHStyle();
                     String id = self.GetDbObject.GetString("id");
@@ -164,7 +164,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     {
                         throw new Exception("非草稿状态的单不允许删除！"); ;
                     }
-                    das.DelSelectDpts(dpHs, id, dpHsEdit.Database, self.UserId, self.UserName);
+                    das.DelSelectDpts(db, id, dbPower.Database, self.UserId, self.UserName);
                 }
             }
             return cde;
@@ -178,9 +178,9 @@ namespace DALTENIA.TelriNix.BusinessLogic
         {
             CloudDataEntity cde = new CloudDataEntity();
 
-            using (DbPower dpHsEdit = self.GetDbPower())
+            using (DbPower dbPower = self.GetDbPower())
             {
-                using (DbBase dpHs = self.GetDbBase())
+                using (DbBase db = self.GetDbBase())
                 {
                     DASecondFHStyle das = new DASecondFHStyle();
                     String id = self.GetDbObject.GetString("id");
@@ -188,7 +188,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                     {
                         throw new Exception("非草稿状态的单不允许删除！"); ;
                     }
-                    das.DelSelectStyles(dpHs, id, dpHsEdit.Database, self.UserId, self.UserName);
+                    das.DelSelectStyles(db, id, dbPower.Database, self.UserId, self.UserName);
                 }
             }
             return cde;
@@ -201,22 +201,22 @@ namespace DALTENIA.TelriNix.BusinessLogic
         public CloudDataEntity RefreshBill()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbPower dpHsEdit = self.GetDbPower())
+            using (DbPower dbPower = self.GetDbPower())
             {
-                using (DbBase dpHs = self.GetDbBase())
+                using (DbBase db = self.GetDbBase())
                 {
                     DASecondFHStyle das = new DASecondFHStyle();
 
                     String id = self.GetDbObject.GetString("id");
-                    DbObject obj = das.GetBillInfo(dpHs, id);
+                    DbObject obj = das.GetBillInfo(db, id);
                     self.CheckStringParams("单据id", id, true, 301);
                     if (this.getstates("u_fh_quota", id) > 0)
                     {
                         throw new Exception("非草稿状态的单不允许编辑！"); ;
                     }
 
-                    das.DelSub1(dpHs, id);
-                    das.DelSub2(dpHs, id, obj.GetString("setdepot_id"));
+                    das.DelSub1(db, id);
+                    das.DelSub2(db, id, obj.GetString("setdepot_id"));
                 }
             }
             return cde;
@@ -229,7 +229,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
         public CloudDataEntity AutoFHSave()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbPower dpHsEdit = self.GetDbPower())
+            using (DbPower dbPower = self.GetDbPower())
             {
                 using (DbBase db = self.GetDbBase())
                 {
@@ -297,9 +297,9 @@ where a.id='{1}'
         public CloudDataEntity GetStyleSizeDetail()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbPower dpHsAdd = self.GetDbPower())
+            using (DbPower dbPower = self.GetDbPower())
             {
-                using (DbBase dpHs = self.GetDbBase())
+                using (DbBase db = self.GetDbBase())
                 {
                     DASecondFHStyle das = new DASecondFHStyle();
                     String id = self.GetDbObject.GetString("id");
@@ -313,7 +313,7 @@ where a.id='{1}'
                     self.CheckStringParams("款式id", style_id, true, 301);
                     self.CheckStringParams("color_id", color_id, true, 301);
                     self.CheckStringParams("区域仓", depot_id, true, 301);
-                    DbArray detail = das.GetStyleSizeDetail(dpHs, id, style_id, depot_id, color_id);
+                    DbArray detail = das.GetStyleSizeDetail(db, id, style_id, depot_id, color_id);
                     foreach (var row in detail)//给编码和名称赋值
                     {
                         row.Set("colorid", colorid);
@@ -333,9 +333,9 @@ where a.id='{1}'
         public CloudDataEntity GetSSDetail()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbPower dpHsAdd = self.GetDbPower())
+            using (DbPower dbPower = self.GetDbPower())
             {
-                using (DbBase dpHs = self.GetDbBase())
+                using (DbBase db = self.GetDbBase())
                 {
                     DASecondFHStyle das = new DASecondFHStyle();
                     String id = self.GetDbObject.GetString("id");
@@ -345,7 +345,7 @@ where a.id='{1}'
                     Int32 days = self.GetDbObject.GetInt32("retail_days");
 
                     DbObject obj = new DbObject();
-                    DbArray stylec = das.QueryQuotaStylec2(dpHs, id, depot_id, style_id, color_id, days);
+                    DbArray stylec = das.QueryQuotaStylec2(db, id, depot_id, style_id, color_id, days);
 
                     for (int i = stylec.Count - 1; i >= 0; i--)
                     {
@@ -386,16 +386,16 @@ where a.id='{1}'
         public CloudDataEntity GetQuotaMXB()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbPower dpHsAdd = self.GetDbPower())
+            using (DbPower dbPower = self.GetDbPower())
             {
-                using (DbBase dpHs = self.GetDbBase())
+                using (DbBase db = self.GetDbBase())
                 {
                     DASecondFHStyle das = new DASecondFHStyle();
                     String id = self.GetDbObject.GetString("id");
                     String depot_id = self.GetDbObject.GetString("depot_id");
 
                     DbObject obj = new DbObject();
-                    DbArray stylec = das.QueryQuotaStylecMXB(dpHs, id, depot_id);
+                    DbArray stylec = das.QueryQuotaStylecMXB(db, id, depot_id);
 
                     for (int i = stylec.Count - 1; i >= 0; i--)
                     {
@@ -445,11 +445,11 @@ where a.id='{1}'
             self.CheckStringParams("color_id", color_id, true, 301);
             self.CheckStringParams("depot_id", depot_id, true, 301);
 
-            using (DbBase dpHs = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 DASecondFHStyle das = new DASecondFHStyle();
-                das.GetStyleSize(dpHs, style_id, color_id);//揪出尺码来
-                DbArray n = das.GetNumsInfo(dpHs, id, style_id, color_id, depot_id);
+                das.GetStyleSize(db, style_id, color_id);//揪出尺码来
+                DbArray n = das.GetNumsInfo(db, id, style_id, color_id, depot_id);
 
                 cde.Data = JsonHelper.ModelToJson(n);
             }
@@ -464,7 +464,7 @@ where a.id='{1}'
         public CloudDataEntity SaveStyleSizeDetail()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbPower dpHsEdit = self.GetDbPower())
+            using (DbPower dbPower = self.GetDbPower())
             {
                 using (DbBase db = self.GetDbBase())
                 {
@@ -827,12 +827,12 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
         {
             CloudDataEntity cde = new CloudDataEntity();
             DbPageTable pt = new DbPageTable();
-            using (DbBase dpHs = this.self.GetDbBase())
+            using (DbBase db = this.self.GetDbBase())
             {
                 DASecondFHStyle ds = new DASecondFHStyle();
                 pt.PageIndex = this.self.Get("pageindex").ToInt32();
                 pt.PageSize = this.self.Get("pagesize").ToInt32();
-                pt = ds.GetBillsPager(dpHs, pt, self.Params);
+                pt = ds.GetBillsPager(db, pt, self.Params);
             }
             cde.Data = JsonHelper.ModelTofastJSON(pt.Data);
             cde.RecordCount = pt.RecordCount;
@@ -850,13 +850,13 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
         public CloudDataEntity QueryQuotaBillList()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbBase dpHs = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 DASecondFHStyle das = new DASecondFHStyle();
                 String id = self.GetDbObject.GetString("id");
                 self.CheckStringParams("单据id", id, true, 301);
 
-                DbArray dbBill = das.QueryQuotaBillList(dpHs, id);
+                DbArray dbBill = das.QueryQuotaBillList(db, id);
                 cde.Data = JsonHelper.ModelToJson(dbBill);
             }
             return cde;
@@ -870,13 +870,13 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
         public CloudDataEntity QueryQuotaBillStyle()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbBase dpHs = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 DASecondFHStyle das = new DASecondFHStyle();
                 String id = self.GetDbObject.GetString("id");
                 self.CheckStringParams("单据id", id, true, 301);
 
-                DbArray dbBillSty = das.QueryQuotaBillSty(dpHs, id);
+                DbArray dbBillSty = das.QueryQuotaBillSty(db, id);
                 cde.Data = JsonHelper.ModelToJson(dbBillSty);
             }
             return cde;
@@ -890,7 +890,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
         public CloudDataEntity RefreshQuotaBilldis()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbBase dpHs = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 DASecondFHStyle das = new DASecondFHStyle();
                 String typename = self.GetDbObject.GetString("typename");
@@ -906,21 +906,21 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
                     {
                         throw new Exception("非草稿状态的单不允许操作！"); ;
                     }
-                    dpHs.BeginTransaction();
+                    db.BeginTransaction();
                     if (typename == "订货折扣")
                     {
-                        das.RefreshDHdis(dpHs, quotaId);
+                        das.RefreshDHdis(db, quotaId);
                     }
                     else if (typename == "补货折扣")
                     {
-                        das.RefreshBHdis(dpHs, quotaId);
+                        das.RefreshBHdis(db, quotaId);
                     }
                     else if (typename == "铺货折扣")
                     {
-                        das.RefreshPHdis(dpHs, quotaId);
+                        das.RefreshPHdis(db, quotaId);
                     }
-                    dh.RefreshQuota(dpHs, quotaId);
-                    dpHs.Commit();
+                    dh.RefreshQuota(db, quotaId);
+                    db.Commit();
                 }
 
             }
@@ -935,7 +935,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
         public CloudDataEntity EditQuotaBillStyleDiscount()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbBase dpHs = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 DASecondFHStyle das = new DASecondFHStyle();
 
@@ -975,10 +975,10 @@ where a.code='{2}' and a.style_code='{1}';
                 }
                 BLRefreshSummary rs = new BLRefreshSummary();
 
-                dpHs.BeginTransaction();
-                das.EditQuotaBillStyleDiscount(dpHs, sb.ToString());
-                rs.RefreshQuota(dpHs, code); //订货单汇总表重算
-                dpHs.Commit();
+                db.BeginTransaction();
+                das.EditQuotaBillStyleDiscount(db, sb.ToString());
+                rs.RefreshQuota(db, code); //订货单汇总表重算
+                db.Commit();
             }
             return cde;
         }
@@ -1004,21 +1004,21 @@ where a.code='{2}' and a.style_code='{1}';
             var rs = new BLRefreshSummary();
             var dsq = new Cloud.DataService.BusinessLogic.DSQuota(this.self.Params);
 
-            using (DbBase dpETH = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 try
                 {
-                    var ou = dpETH.Single("SELECT * FROM u_quota where id=@id", new { id = id });
+                    var ou = db.Single("SELECT * FROM u_quota where id=@id", new { id = id });
                     if (ou.GetInt32("sure") > 0)
                     {
                         return cde;
                     }
-                    rs.RefreshQuota(dpETH, id); //订货单汇总表重算
+                    rs.RefreshQuota(db, id); //订货单汇总表重算
                     if (sureQuota)
                     {
                         var bsCheck = new Cloud.Domain.BusinessLogic.business.BLFormCheckCommon(self.Params);
-                        bsCheck.CheckLockzmDate(dpETH, ou.GetString("setdepot_id"), date);
-                        var tag = bsCheck.GetQuota(dpETH, id);
+                        bsCheck.CheckLockzmDate(db, ou.GetString("setdepot_id"), date);
+                        var tag = bsCheck.GetQuota(db, id);
 
                         if (tag.tag != 0)
                         {
@@ -1026,12 +1026,12 @@ where a.code='{2}' and a.style_code='{1}';
                         }
                         if (ou.GetInt32("chk_sure") > 0)
                         {
-                            dsq.Sure(dpETH, id, Convert.ToDateTime(self.GetDate), "二级分货自动生成");
+                            dsq.Sure(db, id, Convert.ToDateTime(self.GetDate), "二级分货自动生成");
                         }
                         else
                         {
-                            dsq.ChkSure(dpETH, id, Convert.ToDateTime(self.GetDate), "二级分货自动生成");
-                            dsq.Sure(dpETH, id, Convert.ToDateTime(self.GetDate), "二级分货自动生成");
+                            dsq.ChkSure(db, id, Convert.ToDateTime(self.GetDate), "二级分货自动生成");
+                            dsq.Sure(db, id, Convert.ToDateTime(self.GetDate), "二级分货自动生成");
                         }
                         cde.Success = true;
                     }
@@ -1083,7 +1083,7 @@ where a.code='{2}' and a.style_code='{1}';
         public CloudDataEntity DelBillHSStyle()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbBase dpHs = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 DAFHReturn dfh = new DAFHReturn();
                 String id = self.GetDbObject.GetString("id");
@@ -1094,7 +1094,7 @@ where a.code='{2}' and a.style_code='{1}';
                     throw new Exception("非草稿状态的单不允许编辑！"); ;
                 }
 
-                dfh.DelBillHSStyle(dpHs, ids);
+                dfh.DelBillHSStyle(db, ids);
             }
             return cde;
         }
@@ -1106,7 +1106,7 @@ where a.code='{2}' and a.style_code='{1}';
         public CloudDataEntity SSDel()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbBase dpHs = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 DASecondFHStyle das = new DASecondFHStyle();
                 String id = self.GetDbObject.GetString("id");
@@ -1116,9 +1116,9 @@ where a.code='{2}' and a.style_code='{1}';
                     throw new Exception("非草稿状态的单不允许删除！"); ;
                 }
 
-                dpHs.BeginTransaction();
-                das.Del(dpHs, id);
-                dpHs.Commit();
+                db.BeginTransaction();
+                das.Del(db, id);
+                db.Commit();
             }
             return cde;
         }
@@ -1131,13 +1131,13 @@ where a.code='{2}' and a.style_code='{1}';
         public CloudDataEntity GetHSMXB()
         {
             CloudDataEntity cde = new CloudDataEntity();
-            using (DbBase dpHs = self.GetDbBase())
+            using (DbBase db = self.GetDbBase())
             {
                 DAFHReturn dfh = new DAFHReturn();
                 String id = self.GetDbObject.GetString("id");
                 DbObject mxb = new DbObject();
-                mxb.Set("sizes", dfh.getHSMXBsizes(dpHs, id));
-                mxb.Set("datas", dfh.getHSMXBdatas(dpHs, id));
+                mxb.Set("sizes", dfh.getHSMXBsizes(db, id));
+                mxb.Set("datas", dfh.getHSMXBdatas(db, id));
                 cde.Data = JsonHelper.ModelToJson(mxb);
             }
             return cde;
