@@ -196,7 +196,7 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 string d_types = self.GetDbObject.GetString("d_types");
 
                 //检查区域仓设置的计算方式不能和需求店铺的计算方式相同。
-                DbArray ck = da.check0(db, id, depot_id, d_types);
+                DbArray ck = da.checkShopsInOtherRegion(db, id, depot_id, d_types);
                 if (ck.Count > 0)
                 {
                     DbObject ckobj = ck[0];
@@ -239,12 +239,12 @@ namespace DALTENIA.TelriNix.BusinessLogic
                 string depot_id = self.GetDbObject.GetString("depot_id");
                 string d_types = da.GetRegionDpt(db, id).GetString("d_types");
                 //区域仓设置入自己的时候 退出
-                if (da.check1(db, pwdb.Database, self.UserId, depot_id))
+                if (da.checkSelectedHasRegion(db, pwdb.Database, self.UserId, depot_id))
                 {
                     throw new Exception("区域仓的需求店铺里不能设置本区域仓！");
                 }
                 //检查区域仓设置的计算方式不能和需求店铺的计算方式相同。
-                DbArray ck = da.check2(db, pwdb.Database, self.UserId, id, depot_id, d_types);
+                DbArray ck = da.checkSelectedShopsInOtherRegion(db, pwdb.Database, self.UserId, id, depot_id, d_types);
                 if (ck.Count > 0)
                 {
                     DbObject ckobj = ck[0];

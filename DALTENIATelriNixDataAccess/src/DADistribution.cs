@@ -1278,7 +1278,7 @@ LEFT JOIN b_style b ON a.style_id = b.id");
             return db.PageQuery(pt, new { });
         }
 
-        public DbArray check0(DbBase db,string id,string depot_id,string d_types)
+        public DbArray checkShopsInOtherRegion(DbBase db,string id,string depot_id,string d_types)
         {
             var p = string.Format(@"
 --判断 计算方式相同的需求店铺 不能出现在两个区域仓的需求店铺内
@@ -1312,7 +1312,7 @@ where a.d_type is not null;
             return db.Query(p, new { id = id,depot_id= depot_id,d_types= d_types });
         }
 
-        public bool check1(DbBase db,string powerdb,string userid, string depot_id)
+        public bool checkSelectedHasRegion(DbBase db,string powerdb,string userid, string depot_id)
         {
             var p = string.Format(@"
 --判断 选择的区域仓的下级店铺里不能有区域仓自己
@@ -1324,7 +1324,7 @@ and power.id=@depot_id;
             return db.ExistsSql(p, new { depot_id = depot_id });
         }
 
-        public DbArray check2(DbBase db,string powerdb,string userid,string id, string depot_id, string d_types)
+        public DbArray checkSelectedShopsInOtherRegion(DbBase db,string powerdb,string userid,string id, string depot_id, string d_types)
         {
             var p = string.Format(@"
 --判断 计算方式相同的需求店铺 不能出现在两个区域仓的需求店铺内
